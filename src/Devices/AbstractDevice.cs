@@ -462,8 +462,8 @@ namespace Connect.Core.Devices
                 CommandDispatcherHandler,
                 AssertVersion,
                 Name,
-                timeoutRetries: -1
-                , reconnectRetries: 0);
+                internalId: -1
+                , firstProbeDelay: 0);
 
             _connectionGuard.ConnectionStatusChanged += ConnectionGuard_ConnectionChanged;
             _connectionGuard.ConnectionStatusPollInterval = ConnectionStatusPollInterval.Value;

@@ -1,5 +1,4 @@
 using System;
-using Connect.Core.Devices.Exceptions;
 
 namespace Connect.Core.Devices.Events
 {

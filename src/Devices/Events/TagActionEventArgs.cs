@@ -1,5 +1,5 @@
 using System;
-using Connect.Core.Devices.RfidDevice.TagList;
+using Connect.Core.Devices.RfidDevice;
 using Connect.Core.Tag;
 
 namespace Connect.Core.Devices.Events

@@ -12,8 +12,6 @@ using Connect.Core.Devices.Configuration;
 using Connect.Core.Devices.Events;
 using Connect.Core.Tag;
 using System.Collections.Generic;
-using Connect.Core.Devices.RfidDevice.Events;
-using Connect.Core.Devices.Signal;
 
 #endregion
 

@@ -1,0 +1,9 @@
+namespace Connect.Core.Devices.Configuration
+{
+    public enum DevicePropertyVisibility
+    {
+        Visible,
+        Invisible,
+        Hidden
+    }
+}

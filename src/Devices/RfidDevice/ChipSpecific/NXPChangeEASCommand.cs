@@ -1,0 +1,8 @@
+namespace Connect.Core.Devices.RfidDevice.ChipSpecific
+{
+    public enum NXPChangeEASCommand
+    {
+        ResetEAS,
+        SetEAS
+    }
+}

@@ -1,0 +1,8 @@
+namespace Connect.Core.IO.Protocol
+{
+    public enum EProtocolFormat
+    {
+        ASCII,
+        Binary
+    }
+}

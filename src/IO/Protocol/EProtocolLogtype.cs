@@ -1,0 +1,8 @@
+namespace Connect.Core.IO.Protocol
+{
+    public enum EProtocolLogtype
+    {
+        None,
+        All
+    }
+}

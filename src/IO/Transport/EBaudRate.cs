@@ -1,0 +1,11 @@
+namespace Connect.Core.IO.Transport
+{
+    public enum EBaudRate
+    {
+        Baud9600 = 9600,
+        Baud19200 = 19200,
+        Baud38400 = 38400,
+        Baud57600 = 57600,
+        Baud115200 = 115200
+    }
+}

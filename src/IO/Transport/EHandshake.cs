@@ -1,0 +1,10 @@
+namespace Connect.Core.IO.Transport
+{
+    public enum EHandshake
+    {
+        None,
+        XOnXOff,
+        RequestToSend,
+        RequestToSendXOnXOff
+    }
+}

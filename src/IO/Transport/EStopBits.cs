@@ -1,0 +1,10 @@
+namespace Connect.Core.IO.Transport
+{
+    public enum EStopBits
+    {
+        None,
+        One,
+        Two,
+        OnePointFive
+    }
+}

@@ -1,0 +1,8 @@
+namespace Connect.Core.Tag
+{
+    public enum EPCC1G2MemoryPartition
+    {
+        None,
+        PC_EPC
+    }
+}

@@ -1,0 +1,7 @@
+namespace Connect.Core.Tag
+{
+    public enum ETransponderType
+    {
+        EPC_GEN2
+    }
+}

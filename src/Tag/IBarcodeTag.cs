@@ -1,0 +1,6 @@
+namespace Connect.Core.Tag
+{
+    public interface IBarcodeTag
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Connect.Core.Tag
+{
+    public enum Manufacturer
+    {
+        AlienTechnology,
+        Impinj,
+        PhilipsNXP,
+        STMicroelectronics
+    }
+}
