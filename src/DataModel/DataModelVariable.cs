@@ -219,9 +219,7 @@ namespace Connect.Core.DataModel
 
         public object Clone()
         {
-            DataModelVariable clone = null;
-
-            return clone;
+            return MemberwiseClone();
         }
 
         public override string ToString()

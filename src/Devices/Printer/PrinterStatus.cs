@@ -160,7 +160,7 @@ namespace Connect.Core.Devices.Printer
             }
             if ((statusCode & EPrinterStatusCode.TonerEmpty) != 0)
             {
-                sb.Append(")  ");
+                sb.Append("TonerEmpty ");
             }
             if ((statusCode & EPrinterStatusCode.LabelTrayFilled) != 0)
             {
@@ -176,7 +176,7 @@ namespace Connect.Core.Devices.Printer
             }
             if ((statusCode & EPrinterStatusCode.PaperPositionError) != 0)
             {
-                sb.Append(")  ");
+                sb.Append("PaperPositionError ");
             }
             if ((statusCode & EPrinterStatusCode.Warning) != 0)
             {

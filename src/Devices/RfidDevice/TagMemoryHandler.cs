@@ -474,11 +474,11 @@ namespace Connect.Core.Devices.RfidDevice
                     localCount = remainToWrite > this.MaxWriteBlockCount ? this.MaxWriteBlockCount : remainToWrite;
                     if (this.WriteUserMemoryBlocksHandler != null)
                     {
-                        this.WriteUserMemoryBlocksHandler(tag, remainOffset, localCount, buffer.GetContent(start + remainOffset, localCount));
+                        this.WriteUserMemoryBlocksHandler(tag, start + remainOffset, localCount, buffer.GetContent(remainOffset * BlockSize, localCount * BlockSize));
                     }
                     else if (this.WriteUserMemoryBlocksWithSelectionHandler != null)
                     {
-                        this.WriteUserMemoryBlocksWithSelectionHandler(tag, remainOffset, localCount, buffer.GetContent(start + remainOffset, localCount), selectionMask);
+                        this.WriteUserMemoryBlocksWithSelectionHandler(tag, start + remainOffset, localCount, buffer.GetContent(remainOffset * BlockSize, localCount * BlockSize), selectionMask);
                     }
                     else
                     {
@@ -556,7 +556,7 @@ namespace Connect.Core.Devices.RfidDevice
                     {
                         localCount = remainToWrite > this.MaxWriteBlockCount ? this.MaxWriteBlockCount : remainToWrite;
                         this.WriteMemoryBankHandler(
-                            tag, bank, remainOffset, localCount, buffer.GetContent(offset + remainOffset, localCount));
+                            tag, bank, offset + remainOffset, localCount, buffer.GetContent(remainOffset * BlockSize, localCount * BlockSize));
                         remainOffset += localCount;
                         remainToWrite -= localCount;
                     }
@@ -597,17 +597,17 @@ namespace Connect.Core.Devices.RfidDevice
                         {
                             this.WriteMemoryBankHandler(tag,
                                                         bank,
-                                                        remainOffset,
+                                                        offset + remainOffset,
                                                         localCount,
-                                                        buffer.GetContent(offset + remainOffset, localCount));
+                                                        buffer.GetContent(remainOffset * BlockSize, localCount * BlockSize));
                         }
                         else
                         {
                             this.WriteMemoryBankWithSelectionHandler(tag,
                                                         bank,
-                                                        remainOffset,
+                                                        offset + remainOffset,
                                                         localCount,
-                                                        buffer.GetContent(offset + remainOffset, localCount),
+                                                        buffer.GetContent(remainOffset * BlockSize, localCount * BlockSize),
                                                         selectionMask);
                         }
 
