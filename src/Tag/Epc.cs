@@ -11,6 +11,7 @@ namespace Connect.Core.Tag
     public abstract class Epc : IIdentifier
     {
         protected string _hexValue;
+        private byte[] _data;
 
         protected Epc()
         {
@@ -19,10 +20,18 @@ namespace Connect.Core.Tag
         protected Epc(byte[] data)
         {
             Data = data;
-            RawBinary = Tools.BinTools.GetBinaryString(data, false);
         }
 
-        public byte[] Data { get; protected set; }
+        /// <summary>Setting it keeps RawBinary in step.</summary>
+        public byte[] Data
+        {
+            get { return _data; }
+            protected set
+            {
+                _data = value;
+                RawBinary = Tools.BinTools.GetBinaryString(value, false);
+            }
+        }
 
         public string RawBinary { get; protected set; }
 
@@ -57,7 +66,6 @@ namespace Connect.Core.Tag
             set
             {
                 Data = Tools.BinTools.GetBytesFromHexString(value);
-                RawBinary = Tools.BinTools.GetBinaryString(Data, false);
                 _hexValue = value;
             }
         }
@@ -92,8 +100,7 @@ namespace Connect.Core.Tag
 
         private void Encode(string value)
         {
-            RawBinary = TDTEngine.Instance.Translate(value, TagLengthParameter(), LevelTypeList.BINARY);
-            Data = Tools.BinTools.GetBytesFromBinaryString(RawBinary, Tools.EEndianess.BigEndian);
+            Data = Tools.BinTools.GetBytesFromBinaryString(TDTEngine.Instance.Translate(value, TagLengthParameter(), LevelTypeList.BINARY), Tools.EEndianess.BigEndian);
         }
     }
 }

@@ -167,12 +167,11 @@ namespace Connect.Core.Tag
             set
             {
                 // Filter and prefix length come from the current encoding, so the new element
-                // string keeps them. If Clear has already run, _filter is null and an empty value
-                // is passed.
+                // string keeps them; their getters decode it again after a Clear.
                 var keyValues = new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("taglength", TagLength.ToString()),
-                    new KeyValuePair<string, string>("filter", this._filter.ToString()),
+                    new KeyValuePair<string, string>("filter", this.Filter.ToString()),
                     new KeyValuePair<string, string>("gs1companyprefixlength", this.CompanyPrefixLength.ToString())
                 };
 
@@ -223,11 +222,11 @@ namespace Connect.Core.Tag
             set
             {
                 // A pure identity URI has no filter, so the current filter is carried over;
-                // reading CompanyPrefixLength may trigger a decode of the old binary first.
+                // reading Filter may trigger a decode of the old binary first.
                 var keyValues = new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("taglength", this.TagLength.ToString()),
-                    new KeyValuePair<string, string>("filter", this._filter.ToString()),
+                    new KeyValuePair<string, string>("filter", this.Filter.ToString()),
                     new KeyValuePair<string, string>("gs1companyprefixlength", this.CompanyPrefixLength.ToString())
                 };
 
