@@ -8,40 +8,11 @@ using System.Threading;
 using Connect.Core.IO.Protocol;
 using Connect.Core.IO.Transport;
 using Connect.Core.Windows;
+using Connect.Devices.Simulated;
 using Xunit;
 
 namespace Connect.Core.Tests
 {
-    /// <summary>Lines ending in '\n'; a line starting with '!' is a notification.</summary>
-    public class LineParser : IMessageParser
-    {
-        public DelimiterResult FindMessage(byte[] buffer, int length)
-        {
-            var end = Array.IndexOf(buffer, (byte)'\n', 0, length);
-            return end < 0 ? new DelimiterResult(false) : new DelimiterResult(true, 0, end + 1);
-        }
-
-        public ProtocolMessage Parse(byte[] frame)
-        {
-            return new ProtocolMessage(frame.Take(frame.Length - 1).ToArray());
-        }
-
-        public bool IsNotification(ProtocolMessage message)
-        {
-            return message.Data.Length > 0 && message.Data[0] == '!';
-        }
-
-        public byte[] Serialize(ProtocolMessage message)
-        {
-            return message.Data.Concat(new[] { (byte)'\n' }).ToArray();
-        }
-
-        public static ProtocolMessage Line(string text)
-        {
-            return new ProtocolMessage(Encoding.ASCII.GetBytes(text));
-        }
-    }
-
     public class CommandDispatcherTests : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
@@ -53,7 +24,7 @@ namespace Connect.Core.Tests
         public CommandDispatcherTests()
         {
             _listener.Start();
-            _dispatcher.Parser = new LineParser();
+            _dispatcher.Parser = new SimulatedLineParser();
             _dispatcher.ProtocolFormat = EProtocolFormat.ASCII;
             _dispatcher.Transport = new TcpTransport { Address = "127.0.0.1", Port = ((IPEndPoint)_listener.LocalEndpoint).Port };
             _dispatcher.Open();
@@ -88,7 +59,7 @@ namespace Connect.Core.Tests
             });
             peer.Start();
 
-            var response = _dispatcher.SendRequest(LineParser.Line("VERSION"));
+            var response = _dispatcher.SendRequest(SimulatedLineParser.Line("VERSION"));
             peer.Join();
 
             Assert.Equal("OK 1.0", Text(response));
@@ -96,7 +67,7 @@ namespace Connect.Core.Tests
             Assert.Equal("!TAG 3000", Text(_dispatcher.ReceiveNotification(1000)));
             Assert.Null(_dispatcher.ReceiveNotification(50));
             Assert.True(rawData > 0);
-            Assert.Equal("VERSION", _dispatcher.RequestString(LineParser.Line("VERSION")));
+            Assert.Equal("VERSION", _dispatcher.RequestString(SimulatedLineParser.Line("VERSION")));
         }
 
         [Fact]
@@ -104,7 +75,7 @@ namespace Connect.Core.Tests
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
 
-            Assert.Throws<TransportException>(() => _dispatcher.SendRequest(LineParser.Line("PING"), 300));
+            Assert.Throws<TransportException>(() => _dispatcher.SendRequest(SimulatedLineParser.Line("PING"), 300));
 
             Assert.InRange(watch.ElapsedMilliseconds, 250, 1900);
         }
@@ -118,19 +89,19 @@ namespace Connect.Core.Tests
             _dispatcher.CommandDispatcherError += (s, e) => errors++;
             new Thread(() => { _reader.ReadLine(); _peer.Close(); }).Start();
 
-            Assert.Throws<TransportException>(() => _dispatcher.SendRequest(LineParser.Line("PING"), 5000));
+            Assert.Throws<TransportException>(() => _dispatcher.SendRequest(SimulatedLineParser.Line("PING"), 5000));
 
             Assert.True(closed.Wait(2000));
             Assert.Equal(0, errors);
-            Assert.Throws<TransportException>(() => _dispatcher.SendMessage(LineParser.Line("PING")));
+            Assert.Throws<TransportException>(() => _dispatcher.SendMessage(SimulatedLineParser.Line("PING")));
         }
 
         [Fact]
         public void BreakRequestOperation_releases_a_waiting_request_with_the_given_response()
         {
-            new Thread(() => { _reader.ReadLine(); _dispatcher.BreakRequestOperation(LineParser.Line("ABORTED")); }).Start();
+            new Thread(() => { _reader.ReadLine(); _dispatcher.BreakRequestOperation(SimulatedLineParser.Line("ABORTED")); }).Start();
 
-            var response = _dispatcher.SendRequest(LineParser.Line("INVENTORY"), 5000);
+            var response = _dispatcher.SendRequest(SimulatedLineParser.Line("INVENTORY"), 5000);
 
             Assert.Equal("ABORTED", Text(response));
         }
@@ -140,11 +111,11 @@ namespace Connect.Core.Tests
         {
             _dispatcher.LimitDebugMessageSize = true;
             _dispatcher.MaxDebugMessageSize = 4;
-            Assert.Equal("ABCD...", _dispatcher.RequestString(LineParser.Line("ABCDEFGH")));
+            Assert.Equal("ABCD...", _dispatcher.RequestString(SimulatedLineParser.Line("ABCDEFGH")));
 
             _dispatcher.ProtocolFormat = EProtocolFormat.Binary;
             _dispatcher.LimitDebugMessageSize = false;
-            Assert.Equal("41420A", _dispatcher.RequestString(LineParser.Line("AB")));
+            Assert.Equal("41420A", _dispatcher.RequestString(SimulatedLineParser.Line("AB")));
         }
     }
 }

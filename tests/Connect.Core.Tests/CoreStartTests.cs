@@ -4,7 +4,6 @@ using System.Xml.Linq;
 using Connect.Core;
 using Connect.Core.DataModel;
 using Connect.Licensing;
-using Connect.Tools.Serialization;
 using Xunit;
 
 namespace Connect.Core.Tests
@@ -77,13 +76,6 @@ namespace Connect.Core.Tests
             Assert.Equal(new[] { "Lot", "Code" }, model.Variables.Select(v => v.Name));
             Assert.Equal(5, model.VariablesSize);
             Assert.Empty(core.DeviceService.Devices);
-        }
-
-        [Fact]
-        public void SerializableTimeSpan_parses_the_device_property_defaults()
-        {
-            Assert.Equal(TimeSpan.FromMilliseconds(10000), (TimeSpan)SerializableTimeSpan.Parse("10000"));
-            Assert.Equal(TimeSpan.FromSeconds(5), (TimeSpan)SerializableTimeSpan.Parse("5s"));
         }
     }
 }

@@ -35,14 +35,14 @@ namespace Connect.Core.Devices.RfidDevice
         }
 
         /// <summary>
-        /// InitImpl assigns the EmptyDataModel through the property, so DataModelChanged already
-        /// fires during initialisation.
+        /// InitImpl assigns the data model through the property (the startup model DeviceService
+        /// set, else the EmptyDataModel), so DataModelChanged already fires during initialisation.
         /// </summary>
         protected override void InitImpl()
         {
             base.InitImpl();
             Mapper = new DoTMapper();
-            DataModel = new EmptyDataModel();
+            DataModel = DataModel ?? new EmptyDataModel();
         }
         #endregion
 
