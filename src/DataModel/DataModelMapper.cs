@@ -182,6 +182,11 @@ namespace Connect.Core.DataModel
                     // 2.
                     if (dataModelVariable.LastPage(Baseoffset, BlockSize) < nextDataModelVariable.FirstPage(Baseoffset, BlockSize) - 1)
                     {
+                        // The closed block's last page may hold the next model variable too.
+                        if (!readOnly)
+                        {
+                            RescueLastPage(dataModelVariable, mappingVariable, mappingBlock);
+                        }
                         mappingBlock.LastPage = dataModelVariable.LastPage(Baseoffset, BlockSize);
                         mappingBlocks.Add(mappingBlock);
                         mappingBlock = new MappingBlock {MappingVariables = new List<MappingVariable>()};
@@ -203,26 +208,9 @@ namespace Connect.Core.DataModel
                     // For the last requested variable, unused bytes at the end of its last page
                     // may belong to the next model variable, which is checked by comparing
                     // absolute byte positions.
-                    if (dataModelVariable.LastPageWaste(Baseoffset, BlockSize) > 0)
+                    if (!readOnly)
                     {
-                        if (!readOnly)
-                        {
-                            if (dataModelVariable.Index < Variables.Count - 1)
-                            {
-                                var nextDmVariable = Variables.FirstOrDefault(v => v.Index == dataModelVariable.Index + 1);
-                                if (nextDmVariable != null)
-                                {
-                                    if (nextDmVariable.Offset + Baseoffset <
-                                        ((dataModelVariable.LastPage(Baseoffset, BlockSize) + 1)*BlockSize))
-                                    {
-                                        if (!mappingBlock.RescuePageList.Contains(mappingVariable.LastPage))
-                                        {
-                                            mappingBlock.RescuePageList.Add(mappingVariable.LastPage);
-                                        }
-                                    }
-                                }
-                            }
-                        }
+                        RescueLastPage(dataModelVariable, mappingVariable, mappingBlock);
                     }
 
                     mappingBlocks.Add(mappingBlock);
@@ -230,6 +218,20 @@ namespace Connect.Core.DataModel
             }
 
             return mappingBlocks;
+        }
+
+        private void RescueLastPage(DataModelVariable dataModelVariable, MappingVariable mappingVariable, MappingBlock mappingBlock)
+        {
+            if (dataModelVariable.LastPageWaste(Baseoffset, BlockSize) > 0 && dataModelVariable.Index < Variables.Count - 1)
+            {
+                var nextDmVariable = Variables.FirstOrDefault(v => v.Index == dataModelVariable.Index + 1);
+                if (nextDmVariable != null &&
+                    nextDmVariable.Offset + Baseoffset < ((dataModelVariable.LastPage(Baseoffset, BlockSize) + 1)*BlockSize) &&
+                    !mappingBlock.RescuePageList.Contains(mappingVariable.LastPage))
+                {
+                    mappingBlock.RescuePageList.Add(mappingVariable.LastPage);
+                }
+            }
         }
 
         /// <summary>
