@@ -1,0 +1,202 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Connect.Core.Devices;
+using Connect.Core.Devices.Printer;
+using Connect.Core.Devices.RfidDevice;
+using Connect.Core.Devices.RfidDevice.ChipSpecific;
+using Connect.Core.IO.Protocol;
+using Connect.Core.Tag;
+using Xunit;
+
+namespace Connect.Core.Tests
+{
+    public class DeviceBitsTests
+    {
+        [Fact]
+        public void G2IMConfigWord_enforces_its_block_limits_and_encodes_one_nibble_each()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => new G2IMConfigWord(6, 0, 0, null));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new G2IMConfigWord(0, 11, 0, null));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new G2IMConfigWord(0, 0, 11, null));
+            Assert.Throws<ArgumentException>(() => new G2IMConfigWord(5, 5, 1, null));
+            Assert.Throws<ArgumentException>(() => new G2IMConfigWord(1, 1, 1, new byte[3]));
+
+            var word = new G2IMConfigWord(2, 3, 5, new byte[] { 1, 2, 3, 4 });
+            var decoded = new G2IMConfigWord(new byte[] { 0x35, 0x02 }, false);
+
+            Assert.Equal(0x0235, word.ToUShort());
+            Assert.Equal((2, 3, 5), (decoded.AddEpcBlocks, decoded.ProtectedMemoryBlocks, decoded.PrivateMemoryBlocks));
+            Assert.Equal("AddEpcBlocks: 2, protectedBlocks: 3, privateBlocks: 5, password: 01020304", word.ToString());
+        }
+
+        [Fact]
+        public void Chip_status_words_keep_their_bits_in_either_byte_order()
+        {
+            var lPlus = new NXPG2iLPlus(new byte[] { 0x80, 0x15 }, true);
+            var mPlus = new NXPG2iMPlus(new byte[] { 0x0C, 0x84 }, false);
+            var i2c = new UCodeI2C(true);
+
+            Assert.True(lPlus.TamperIndicator && lPlus.PrivacyMode && lPlus.ProtectEPC && lPlus.PSFAlarmBit);
+            Assert.False(lPlus.ProtectTID);
+            Assert.Equal(new byte[] { 0x15, 0x80 }, lPlus.ToBytes(false));
+            Assert.True(mPlus.TamperIndicator && mPlus.TransparentMode && mPlus.ProtectUserMemory && mPlus.ProtectEPC);
+            Assert.False(mPlus.InvertOutput);
+            Assert.Equal(0x840C, mPlus.ToUShort());
+            Assert.Equal(new byte[] { 0x84, 0x0C }, mPlus.ToBytes(true));
+            Assert.Equal(new byte[] { 0x00, 0x10 }, i2c.ToBytes(true));
+            Assert.Equal(new byte[] { 0x10, 0x00 }, i2c.ToBytes(false));
+            Assert.True(new UCodeI2C(new byte[] { 0x10, 0x00 }, false).EnableInterrupt);
+        }
+
+        [Fact]
+        public void TID_decodes_the_chip_model_that_TIDLookup_knows()
+        {
+            var tid = new TID(new byte[] { 0xE2, 0x80, 0x11, 0x05, 0xB8, 0x38, 0, 0, 0, 0, 0, 1 });
+
+            Assert.Equal(0x801105, tid.ManufacturerIDModelID);
+            Assert.Equal(0x801, tid.TagModelNumber);
+            Assert.Equal(0x105, tid.TagMaskDesignerIdentifier);
+            Assert.Equal("226", tid.ClassID);
+            Assert.True(tid.XtidHeader.ExtendedHeader);
+            Assert.True(tid.XtidHeader.UMlockPermaLockSegment && tid.XtidHeader.BlockWriteBlockEraseSegment && tid.XtidHeader.OptionalCommandSupportSegment);
+            var chip = TIDLookup.Instance.ChipCollection.Single(c => c.ChipId == tid.ManufacturerIDModelID);
+            Assert.Equal(("Monza 4QT", Manufacturer.Impinj), (chip.Name, chip.Manufacturer));
+            Assert.Throws<ArgumentException>(() => new TID(new byte[] { 0xE0, 0, 0, 0 }));
+        }
+
+        [Fact]
+        public void Uid64Identifier_reads_bytes_hex_and_numbers_alike()
+        {
+            var fromBytes = new Uid64Identifier(new byte[] { 0xE0, 0x04, 0, 0, 0x12, 0x34, 0x56, 0x78 });
+            var fromHex = new Uid64Identifier("E004000012345678");
+
+            Assert.Equal(0xE004000012345678ul, fromBytes.Uid);
+            Assert.Equal(fromBytes, fromHex);
+            Assert.Equal(fromBytes, fromHex.Clone());
+            Assert.NotEqual(new Uid64Identifier(1), fromBytes);
+            Assert.Equal("0000000000000001", new Uid64Identifier(1).ToString());
+            Assert.Throws<ArgumentOutOfRangeException>(() => new Uid64Identifier(new byte[7]));
+            Assert.Throws<ArgumentException>(() => new Uid64Identifier("E00400"));
+        }
+
+        [Fact]
+        public void Antenna_power_levels_and_the_antenna_collection_lookups()
+        {
+            var config = new AntennaSourceConfiguration { Name = "A" };
+            config.AddPowerLevel = "10,20;30 -5";
+            Assert.Equal(new short[] { 10, 20, 30, -5 }, config.AntennaPowerRange.AdditionalLevels);
+            Assert.Equal("10 20 30 -5", config.AddPowerLevel);
+            config.AntennaPowerRange = new PowerRange(0, 1, null);
+            Assert.Equal(string.Empty, config.AddPowerLevel);
+
+            var antennas = new AntennaSourceCollection();
+            foreach (var (name, id) in new[] { ("B", 4), ("A", 7) })
+            {
+                antennas.Add(new AntennaSource(new AntennaSourceParameters(null, new AntennaSourceConfiguration { Name = name, InternalId = id },
+                    false, false, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.Zero, null, null, null, null, null, null, 2, false, 0)));
+            }
+            Assert.Equal(7, antennas["A"].InternalId);
+            Assert.Equal("B", antennas[4].Name);
+            Assert.Null(antennas[9]);
+            Assert.Equal("A", antennas.GetValueByIndex(0).Name);
+            Assert.True(antennas.Contains(4) && antennas.Contains("B") && !antennas.Contains("C"));
+        }
+
+        [Fact]
+        public void PrinterStatus_lists_each_flag_and_the_response_collection_keeps_one_per_key()
+        {
+            var status = new PrinterStatus(EPrinterStatusCode.TonerEmpty | EPrinterStatusCode.PaperPositionError | EPrinterStatusCode.CoverOpen, "check");
+
+            Assert.StartsWith("Statuscodes: CoverOpen TonerEmpty PaperPositionError ", status.ToString());
+            Assert.True(status.Error);
+            Assert.True(new PrinterStatus(EPrinterStatusCode.OK).OK);
+            Assert.Equal("Statuscodes: OK ", new PrinterStatus(EPrinterStatusCode.OK).ToString());
+
+            var responses = new AbstractPrinterResponseCollection();
+            var first = new AbstractPrinterResponse();
+            responses.AddResponse(1, first);
+            responses.AddResponse(1, new AbstractPrinterResponse());
+            responses.AddResponse(2, new AbstractPrinterResponse());
+            responses.Remove(2);
+            responses.Remove(3);
+            Assert.Same(first, Assert.Single(responses.PrinterResponses).Value);
+        }
+
+        [Fact]
+        public void DelimiterResult_constructors_accept_only_their_own_completeness()
+        {
+            Assert.Throws<ArgumentException>(() => new DelimiterResult(true));
+            Assert.Throws<ArgumentException>(() => new DelimiterResult(true, 1));
+            Assert.Throws<ArgumentException>(() => new DelimiterResult(false, 0, 3));
+            Assert.Throws<ArgumentException>(() => new DelimiterResult(true, 0, new byte[1]));
+            Assert.Throws<ArgumentException>(() => new DelimiterResult(false, 0, 3, true));
+
+            var data = new byte[] { 1, 2 };
+            var error = new DelimiterResult(false, 2, data);
+            data[0] = 9;
+            Assert.True(error.IsError);
+            Assert.Equal(new byte[] { 1, 2 }, error.NewData);
+            var ignored = new DelimiterResult(true, 1, 4, true);
+            Assert.True(ignored.IsComplete && ignored.Ignore);
+            Assert.Equal((1, 4), (ignored.StartOffset, ignored.Length));
+        }
+
+        [Fact]
+        public void ProtocolVersion_describes_itself_with_defaults_for_what_is_missing()
+        {
+            var version = new ProtocolVersion("Line", new DateTime(2020, 5, 1, 0, 0, 0, DateTimeKind.Utc), "1.2", new DateTime(2021, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+
+            Assert.StartsWith("Protocol title: 'Line', protocol date: ", version.ToString());
+            Assert.Contains("firmware version: '1.2'", version.ToString());
+            Assert.Contains("'No firmware version available'", new ProtocolVersion().ToString());
+            Assert.Equal("No title available", new ProtocolVersion().ProtocolTitle);
+        }
+
+        [Fact]
+        public void DevicePoller_runs_its_worker_only_while_started()
+        {
+            var runs = 0;
+            var poller = new DevicePoller(() => Interlocked.Increment(ref runs), TimeSpan.FromMilliseconds(10));
+            Thread.Sleep(100);
+            Assert.Equal(0, runs);
+
+            poller.Start();
+            SimulatedSetup.WaitUntil(() => runs >= 3);
+            poller.Stop();
+            var stopped = runs;
+            Thread.Sleep(100);
+            poller.Dispose();
+
+            Assert.InRange(runs, stopped, stopped + 1);
+        }
+
+        [Fact]
+        public void ConnectionGuard_connects_through_its_delegates_and_reconnects_after_a_reported_loss()
+        {
+            var connects = 0;
+            var failConnect = true;
+            var changes = new System.Collections.Concurrent.ConcurrentQueue<bool>();
+            var guard = new ConnectionGuard(() => { connects++; if (failConnect) throw new InvalidOperationException("down"); },
+                null, () => true, null, null, null, null, null, "Guarded", -1, 0);
+            guard.ReconnectInterval = TimeSpan.FromMilliseconds(50);
+            guard.ConnectionStatusChanged += (s, e) => changes.Enqueue(e.Connected);
+
+            Assert.Throws<DeviceException>(() => guard.Connect());
+            Assert.False(guard.Connected);
+            Assert.Equal("down", guard.DisconnectedReason.InnerException.Message);
+
+            failConnect = false;
+            guard.Connect();
+            Assert.True(guard.Connected && !guard.Connecting);
+            guard.ReportConnectionStatus(false, new DeviceException("lost"));
+            SimulatedSetup.WaitUntil(() => changes.Count >= 3);
+            SimulatedSetup.WaitUntil(() => guard.Connected && !guard.Reconnecting);
+
+            Assert.Equal(new[] { true, false, true }, changes.Take(3));
+            Assert.Equal(3, connects);
+            guard.Dispose();
+            Assert.False(guard.Connected);
+        }
+    }
+}
