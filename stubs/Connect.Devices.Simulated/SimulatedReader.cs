@@ -157,7 +157,8 @@ namespace Connect.Devices.Simulated
                 if (TagList.Contains(epc))
                     continue;
                 var tag = CreateTagImpl(null, ETransponderType.EPC_GEN2, epc, DataModel);
-                if (tag != null)
+                // A round that outlives Deactivate must not refill the emptied list.
+                if (tag != null && Active)
                     TagSeen(tag);
             }
         }

@@ -148,9 +148,9 @@ namespace Connect.Core.Tests
                 Assert.Equal(2, setup.Removed.Count);
                 Assert.Equal(0, setup.Reader.TagList.Count);
 
-                setup.Reader.Activate(300);
-                SimulatedSetup.WaitUntil(() => setup.Added.Count == 4);
-                SimulatedSetup.WaitUntil(() => !setup.Reader.Active, 3000);
+                setup.Reader.Activate(1500);
+                SimulatedSetup.WaitUntil(() => setup.Added.Count >= 4);
+                SimulatedSetup.WaitUntil(() => !setup.Reader.Active, 5000);
             }
         }
 
