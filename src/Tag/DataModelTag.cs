@@ -20,7 +20,7 @@ namespace Connect.Core.Tag
 
         public ETransponderType TransponderType { get; private set; }
 
-        public IIdentifier Identifier { get; set; }
+        public IIdentifier Identifier { get; private set; }
 
         public IIdentifier OriginalIdentifier { get; private set; }
 

@@ -15,7 +15,6 @@ namespace Connect.Licensing
     public enum LicenseType
     {
         Trial,
-        Standard,
         Business
     }
 

@@ -8,8 +8,7 @@ namespace Connect.Tools
 {
     public enum EEndianess
     {
-        BigEndian,
-        LittleEndian
+        BigEndian
     }
 
     public static class BinTools
@@ -25,8 +24,6 @@ namespace Connect.Tools
                 else if (bits[i] != '0')
                     throw new FormatException("Not a binary string: " + bits);
             }
-            if (endianess == EEndianess.LittleEndian)
-                Array.Reverse(result);
             return result;
         }
 
@@ -53,13 +50,13 @@ namespace Connect.Tools
             return Convert.ToHexString(data);
         }
 
+        /// <summary>Eight bytes from the offset, the first one most significant.</summary>
         public static ulong GetUInt64(byte[] data, int offset, EEndianess endianess)
         {
             ulong value = 0;
             for (int i = 0; i < 8; i++)
             {
-                int index = endianess == EEndianess.BigEndian ? offset + i : offset + 7 - i;
-                value = (value << 8) | data[index];
+                value = (value << 8) | data[offset + i];
             }
             return value;
         }

@@ -85,11 +85,6 @@ namespace Connect.Tools.Serialization
         {
             return new SerializableTimeSpan(value);
         }
-
-        public override string ToString()
-        {
-            return Value.ToString();
-        }
     }
 
     /// <summary>

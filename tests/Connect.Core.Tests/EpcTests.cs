@@ -36,7 +36,7 @@ namespace Connect.Core.Tests
             Assert.Equal(ExampleHex, fromParts.HexValue);
             Assert.Equal(fromParts, fromHex);
             Assert.Equal(7, fromHex.CompanyPrefixLength);
-            Assert.Equal(ExampleUri, fromHex.Clone().As<Epc>().TagUri);
+            Assert.Equal(ExampleUri, ((Epc)fromHex.Clone()).TagUri);
         }
 
         [Fact]
@@ -110,14 +110,6 @@ namespace Connect.Core.Tests
             Assert.Equal(0x74C9D4B10A1Ful, unknown.Last6Bytes);
             Assert.Equal("E2801105200074C9D4B10A1F", unknown.HexValue);
             Assert.Equal("", unknown.TagUri);
-        }
-    }
-
-    internal static class CastExtensions
-    {
-        public static T As<T>(this object value)
-        {
-            return (T)value;
         }
     }
 }
