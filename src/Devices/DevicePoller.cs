@@ -28,7 +28,7 @@ namespace Connect.Core.Devices
 			PollInterval = pollInterval;
 			_pollWorker = pollWorker;
 			// The loop starts here but blocks on _workEvent, so the worker first runs after Start.
-			Task.Factory.StartNew(Poller);
+			Task.Factory.StartNew(Poller, TaskCreationOptions.LongRunning);
 		}
 
 		/// <summary>
@@ -72,9 +72,9 @@ namespace Connect.Core.Devices
 		/// </summary>
 		public void Dispose()
 		{
-			// The loop sees the flag only after its current wait ends. While stopped it stays
-			// blocked on _workEvent until Start is called.
+			// Wakes a stopped loop, which then ends without calling the worker again.
 			_exitPoller = true;
+			_workEvent.Set();
 		}
 
 		private ILog _logger = LogManager.GetLogger(typeof(DevicePoller));
@@ -94,6 +94,10 @@ namespace Connect.Core.Devices
 				try
 				{
 					_workEvent.WaitOne();
+					if (_exitPoller)
+					{
+						break;
+					}
 					_workDoneEvent.Reset();
 					if (_pollWorker != null)
 					{

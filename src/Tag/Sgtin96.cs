@@ -30,10 +30,6 @@ namespace Connect.Core.Tag
 
         private string _gs1companyprefix = string.Empty;
 
-        /// <summary>
-        /// Clear leaves this field set, so a value decoded earlier survives later writes to the
-        /// binary forms.
-        /// </summary>
         private int? _companyPrefixLength;
         #endregion
 
@@ -146,10 +142,8 @@ namespace Connect.Core.Tag
 
             set
             {
+                this.DecodeIfCleared();
                 this._companyPrefixLength = value;
-                // TranslateBack needs filter, GTIN and serial; on an instance built from bytes,
-                // those fields are read before any decode, so it throws ArgumentNullException
-                // until a getter has run Translate.
                 this.TranslateBack();
             }
         }
@@ -276,6 +270,7 @@ namespace Connect.Core.Tag
 
             set
             {
+                this.DecodeIfCleared();
                 this._filter = value;
                 this.TranslateBack();
             }
@@ -298,6 +293,7 @@ namespace Connect.Core.Tag
 
             set
             {
+                this.DecodeIfCleared();
                 this._gtin = value;
                 this.TranslateBack();
             }
@@ -333,6 +329,7 @@ namespace Connect.Core.Tag
 
             set
             {
+                this.DecodeIfCleared();
                 this._serialNumber = value;
                 this.TranslateBack();
             }
@@ -412,6 +409,20 @@ namespace Connect.Core.Tag
             this._gs1companyprefix = null;
 
             this._filter = null;
+
+            this._companyPrefixLength = null;
+        }
+
+        /// <summary>
+        /// Decodes the current binary when the cached fields are empty, so that a setter changes
+        /// only its own part. The fields are filled and cleared together.
+        /// </summary>
+        private void DecodeIfCleared()
+        {
+            if (!this._filter.HasValue)
+            {
+                this.Translate();
+            }
         }
 
         private void TranslateBack()
@@ -443,6 +454,8 @@ namespace Connect.Core.Tag
 
             this.RawBinary = TDTEngine.Instance.Translate(elements, keyValues, LevelTypeList.BINARY);
             this.Data = Tools.BinTools.GetBytesFromBinaryString(this.RawBinary, Tools.EEndianess.BigEndian);
+            // A new GTIN may carry another company prefix; the getter decodes it again.
+            this._gs1companyprefix = null;
         }
         #endregion
     }

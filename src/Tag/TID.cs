@@ -48,15 +48,15 @@ namespace Connect.Core.Tag
             {
                 // Takes the 12 bits spanning byte 1 and the high nibble of byte 2, e.g. 0x80 0x11
                 // gives 0x801.
-                this.TagModelNumber = data[ 1 ];
-                this.TagModelNumber <<= 4;
-                this.TagModelNumber |= data[ 2 ] >> 4;
+                this.TagMaskDesignerIdentifier = data[ 1 ];
+                this.TagMaskDesignerIdentifier <<= 4;
+                this.TagMaskDesignerIdentifier |= data[ 2 ] >> 4;
 
                 //could exceed single byte max value 255, taking the lower 4 bits of the 3rd byte and the 4th byte
-                this.TagMaskDesignerIdentifier = data[ 2 ];
-                this.TagMaskDesignerIdentifier &= 0x0f;
-                this.TagMaskDesignerIdentifier <<= 8;
-                this.TagMaskDesignerIdentifier |= data[ 3 ];
+                this.TagModelNumber = data[ 2 ];
+                this.TagModelNumber &= 0x0f;
+                this.TagModelNumber <<= 8;
+                this.TagModelNumber |= data[ 3 ];
 
                 // Combine 2nd to 4th byte to a single value
                 this.ManufacturerIDModelID = data[ 1 ];

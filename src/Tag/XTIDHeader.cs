@@ -22,9 +22,8 @@ namespace Connect.Core.Tag
             this.BlockWriteBlockEraseSegment = (data[ 1 ] & 0x10) != 0;             //XXX1 XXXX
             this.OptionalCommandSupportSegment = (data[ 1 ] & 0x08) != 0;           //XXXX 1XXX
 
-            // The whole second byte shifted left by two, e.g. 0x38 gives 0xE0, so the flag bits
-            // above are included.
-            this.Serialization = ((UInt32)data[ 1 ]) << 2;
+            // The low three bits of the second byte, below the segment flags.
+            this.Serialization = ((UInt32)data[ 1 ]) & 0x07;
         }
         
         #region Public Properties

@@ -52,14 +52,15 @@ namespace Connect.Core.Tests
         [Fact]
         public void TID_decodes_the_chip_model_that_TIDLookup_knows()
         {
-            var tid = new TID(new byte[] { 0xE2, 0x80, 0x11, 0x05, 0xB8, 0x38, 0, 0, 0, 0, 0, 1 });
+            var tid = new TID(new byte[] { 0xE2, 0x80, 0x11, 0x05, 0xB8, 0x3D, 0, 0, 0, 0, 0, 1 });
 
             Assert.Equal(0x801105, tid.ManufacturerIDModelID);
-            Assert.Equal(0x801, tid.TagModelNumber);
-            Assert.Equal(0x105, tid.TagMaskDesignerIdentifier);
+            Assert.Equal(0x801, tid.TagMaskDesignerIdentifier);
+            Assert.Equal(0x105, tid.TagModelNumber);
             Assert.Equal("226", tid.ClassID);
             Assert.True(tid.XtidHeader.ExtendedHeader);
             Assert.True(tid.XtidHeader.UMlockPermaLockSegment && tid.XtidHeader.BlockWriteBlockEraseSegment && tid.XtidHeader.OptionalCommandSupportSegment);
+            Assert.Equal(5u, tid.XtidHeader.Serialization);
             var chip = TIDLookup.Instance.ChipCollection.Single(c => c.ChipId == tid.ManufacturerIDModelID);
             Assert.Equal(("Monza 4QT", Manufacturer.Impinj), (chip.Name, chip.Manufacturer));
             Assert.Throws<ArgumentException>(() => new TID(new byte[] { 0xE0, 0, 0, 0 }));
@@ -154,7 +155,7 @@ namespace Connect.Core.Tests
         }
 
         [Fact]
-        public void DevicePoller_runs_its_worker_only_while_started()
+        public void DevicePoller_runs_its_worker_only_while_started_and_never_after_Dispose()
         {
             var runs = 0;
             var poller = new DevicePoller(() => Interlocked.Increment(ref runs), TimeSpan.FromMilliseconds(10));
@@ -166,9 +167,13 @@ namespace Connect.Core.Tests
             poller.Stop();
             var stopped = runs;
             Thread.Sleep(100);
-            poller.Dispose();
-
             Assert.InRange(runs, stopped, stopped + 1);
+
+            stopped = runs;
+            poller.Dispose();
+            poller.Start();
+            Thread.Sleep(100);
+            Assert.Equal(stopped, runs);
         }
 
         [Fact]
@@ -197,6 +202,31 @@ namespace Connect.Core.Tests
             Assert.Equal(3, connects);
             guard.Dispose();
             Assert.False(guard.Connected);
+        }
+    }
+
+    /// <summary>Runs alone, so that no other test's work holds the pool threads that the poller's delays need.</summary>
+    [CollectionDefinition(nameof(PoolThreadTests), DisableParallelization = true)]
+    [Collection(nameof(PoolThreadTests))]
+    public class PoolThreadTests
+    {
+        [Fact]
+        public void Stopped_and_disposed_DevicePollers_hold_no_pool_thread_from_a_new_one()
+        {
+            // More idle pollers than the pool has threads: any that kept a pool thread would starve the new one.
+            var idle = Enumerable.Range(0, Math.Max(ThreadPool.ThreadCount, Environment.ProcessorCount) + 4)
+                .Select(i => new DevicePoller(() => { }, TimeSpan.FromMilliseconds(10))).ToList();
+            idle.Where((p, i) => i % 2 == 0).ToList().ForEach(p => p.Dispose());
+            var runs = 0;
+            var poller = new DevicePoller(() => Interlocked.Increment(ref runs), TimeSpan.FromMilliseconds(10));
+
+            poller.Start();
+            Thread.Sleep(1000);
+            poller.Stop();
+            poller.Dispose();
+            idle.ForEach(p => p.Dispose());
+
+            Assert.True(runs >= 5, "The new poller ran its worker " + runs + " times in a second.");
         }
     }
 }

@@ -40,26 +40,28 @@ namespace Connect.Core.Tests
         }
 
         [Fact]
-        public void Sgtin96_setters_encode_anew()
+        public void Sgtin96_setters_decode_the_current_epc_change_their_part_and_encode_anew()
         {
-            var epc = new Sgtin96(3, ExampleGtin, 7, 6789);
-            epc.SerialNumber = 1;
-            Assert.Equal("urn:epc:tag:sgtin-96:3.0614141.812345.1", epc.TagUri);
+            var epc = new Sgtin96(ExampleUri);
+            epc.SerialNumber = 6790;
+            Assert.Equal("3074257BF7194E4000001A86", epc.HexValue);
             epc.Filter = 1;
-            Assert.Equal("urn:epc:tag:sgtin-96:1.0614141.812345.1", epc.TagUri);
-            epc.Gtin = "10614141000019";
-            Assert.Equal("urn:epc:tag:sgtin-96:1.0614141.100001.1", epc.TagUri);
+            Assert.Equal("3034257BF7194E4000001A86", epc.HexValue);
+            epc.Gtin = "01234567123455";
+            Assert.Equal("30344B5A1C0C0E4000001A86", epc.HexValue);
+            Assert.Equal("1234567", epc.Gs1Companyprefix);
 
-            epc.TagUri = "urn:epc:tag:sgtin-96:2.0614141.812345.42";
-            Assert.Equal(42ul, epc.SerialNumber);
-            Assert.Equal(2u, epc.Filter);
+            epc.TagUri = "urn:epc:tag:sgtin-96:3.061414112345.8.6789";
+            Assert.Equal("3060393243F1660000001A85", epc.HexValue);
+            Assert.Equal(12, epc.CompanyPrefixLength);
+            Assert.Equal("061414112345", epc.Gs1Companyprefix);
             epc.PureIdentityUri = "urn:epc:id:sgtin:0614141.812345.43";
-            Assert.Equal("urn:epc:tag:sgtin-96:2.0614141.812345.43", epc.TagUri);
+            Assert.Equal("urn:epc:tag:sgtin-96:3.0614141.812345.43", epc.TagUri);
             epc.GS1ElementString = "(01)" + ExampleGtin + "(21)6789";
-            Assert.Equal("urn:epc:tag:sgtin-96:2.0614141.812345.6789", epc.TagUri);
-            epc.HexValue = ExampleHex.ToLowerInvariant();
             Assert.Equal(ExampleUri, epc.TagUri);
-            Assert.Equal(ExampleHex.ToLowerInvariant(), epc.HexValue);
+            epc.HexValue = "3034257BF7194E4000001A85".ToLowerInvariant();
+            Assert.Equal(1u, epc.Filter);
+            Assert.Equal("3034257bf7194e4000001a85", epc.HexValue);
         }
 
         [Fact]

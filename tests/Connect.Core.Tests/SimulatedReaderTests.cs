@@ -239,6 +239,28 @@ namespace Connect.Core.Tests
         }
 
         [Fact]
+        public void A_fresh_reader_reads_and_writes_NXP_user_memory_with_a_config_that_another_reader_stored()
+        {
+            using (var setup = new SimulatedSetup())
+            {
+                var other = new TestCore(SimulatedSetup.Config(setup.Device.Port, true));
+                var otherReader = (SimulatedReader)other.DeviceService.GetDevice("Reader1");
+                SimulatedSetup.WaitUntil(() => otherReader.Initialized && otherReader.Connected);
+                var tag = setup.Seen(SimulatedSetup.Epc1);
+                var password = new byte[] { 1, 2, 3, 4 };
+                otherReader.NXPStoreMemoryConfig(tag, 2, 0, 0, password);
+                other.DeviceService.Dispose();
+
+                var config = setup.Reader.NXPGetMemoryConfig(tag);
+                config.Password = password;
+                setup.Reader.NXPWriteUserMemory(tag, 4, new byte[] { 7, 8, 9, 10 }, config);
+
+                Assert.Equal(new byte[] { 7, 8, 9, 10 }, setup.Reader.NXPReadUserMemory(tag, 4, 2, config));
+                Assert.Equal(password, setup.Reader.ReadMemory(tag, EpcMemoryBank.User, 32, 2));
+            }
+        }
+
+        [Fact]
         public void The_connection_guard_reports_a_lost_reader_and_reconnects_when_it_is_back()
         {
             using (var setup = new SimulatedSetup())

@@ -22,11 +22,16 @@ namespace Connect.Core.Devices.RfidDevice.ChipSpecific
         {
             get
             {
-                // Each added EPC block moves the password 64 bits lower, and the result is in
-                // 16-bit words. With 0 blocks it is 640 / 16 = 40; with 2 blocks it is (640 - 128)
-                // / 16 = 32.
-                return (byte)( ( 640 - g2imConfig.AddEpcBlocks * 64 ) / 16 );
+                return PasswordOffsetOf( g2imConfig );
             }
+        }
+
+        private static byte PasswordOffsetOf( G2IMConfigWord config )
+        {
+            // Each added EPC block moves the password 64 bits lower, and the result is in
+            // 16-bit words. With 0 blocks it is 640 / 16 = 40; with 2 blocks it is (640 - 128)
+            // / 16 = 32.
+            return (byte)( ( 640 - config.AddEpcBlocks * 64 ) / 16 );
         }
 
         [XmlIgnore]
@@ -79,14 +84,14 @@ namespace Connect.Core.Devices.RfidDevice.ChipSpecific
         }
 
         /// <summary>
-        /// The password is written at PasswordOffset in user memory before the read. The offset
-        /// comes from the last stored config, not from the config passed in.
+        /// The password is written in user memory before the read, at the offset of the config
+        /// passed in.
         /// </summary>
         public byte[] NXPReadUserMemory( IDataModelTag tag, byte offset, byte length, G2IMConfigWord config )
         {
             if ( config.Password == null )
                 throw new DeviceException( "The password of the NXP configuration must not be null" );
-            TagMemoryHandlers[ETransponderType.EPC_GEN2].WriteBankBlocks( tag, EpcMemoryBank.User, PasswordOffset, 2, config.Password );
+            TagMemoryHandlers[ETransponderType.EPC_GEN2].WriteBankBlocks( tag, EpcMemoryBank.User, PasswordOffsetOf( config ), 2, config.Password );
             return TagMemoryHandlers[ETransponderType.EPC_GEN2].ReadBankBlocks( tag, EpcMemoryBank.User, offset, length );
         }
 
@@ -94,7 +99,7 @@ namespace Connect.Core.Devices.RfidDevice.ChipSpecific
         {
             if ( config.Password == null )
                 throw new DeviceException( "The password of the NXP configuration must not be null" );
-            TagMemoryHandlers[ETransponderType.EPC_GEN2].WriteBankBlocks( tag, EpcMemoryBank.User, PasswordOffset, 2, config.Password );
+            TagMemoryHandlers[ETransponderType.EPC_GEN2].WriteBankBlocks( tag, EpcMemoryBank.User, PasswordOffsetOf( config ), 2, config.Password );
             // The word count is data.Length / 2, so an odd final byte is left out of the count.
             TagMemoryHandlers[ETransponderType.EPC_GEN2].WriteBankBlocks( tag, EpcMemoryBank.User, offset, data.Length / 2, data );
         }
