@@ -51,7 +51,7 @@ namespace Connect.Core.Tag
             }
         }
 
-        /// <summary>The parts of the SGTIN as named tokens: filter, gs1companyprefix, itemref, gtinprefix, checkdigit, gtin, serial.</summary>
+        /// <summary>The parts of the SGTIN as named tokens: filter, gs1companyprefix, gtinprefix, checkdigit, serial.</summary>
         public Dictionary<string, string> TranslateToken(string input, List<KeyValuePair<string, string>> parameters, LevelTypeList level)
         {
             var sgtin = Parse(input, parameters);
@@ -60,10 +60,8 @@ namespace Connect.Core.Tag
             {
                 { "filter", sgtin.Filter.ToString() },
                 { "gs1companyprefix", sgtin.CompanyPrefix },
-                { "itemref", sgtin.ItemReference },
                 { "gtinprefix", gtin.Substring(0, 13) },
                 { "checkdigit", gtin.Substring(13) },
-                { "gtin", gtin },
                 { "serial", sgtin.Serial }
             };
         }

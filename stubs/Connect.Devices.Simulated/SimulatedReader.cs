@@ -103,7 +103,7 @@ namespace Connect.Devices.Simulated
 
         protected override void LockImpl(ITag tag, EpcLockSpec lockSpec)
         {
-            Request("LOCK " + (int)lockSpec.MemoryBank + " " + (lockSpec.Lock ? 1 : 0) + " " + (lockSpec.Permanent ? 1 : 0) + " " + tag.Identifier + " " + Password());
+            Request("LOCK " + (int)lockSpec.MemoryBank + " " + (lockSpec.Lock ? 1 : 0) + " " + tag.Identifier + " " + Password());
         }
 
         protected override void KillImpl(ITag tag, byte[] killPassword)

@@ -171,12 +171,12 @@ namespace Connect.Devices.Simulated
                     case "PING":
                         return "OK";
                     case "READ": // READ bank word count epc password
-                        return "OK " + Convert.ToHexString(Find(words[4]).Read(int.Parse(words[1]), int.Parse(words[2]), int.Parse(words[3]), Bytes(words[5])));
+                        return "OK " + Convert.ToHexString(Find(words[4]).Read(int.Parse(words[1]), int.Parse(words[2]), int.Parse(words[3])));
                     case "WRITE": // WRITE bank word epc data password
                         Find(words[3]).Write(int.Parse(words[1]), int.Parse(words[2]), Bytes(words[4]), Bytes(words[5]));
                         return "OK";
-                    case "LOCK": // LOCK bank lock permanent epc password
-                        Find(words[4]).Lock(int.Parse(words[1]), words[2] == "1", words[3] == "1", Bytes(words[5]));
+                    case "LOCK": // LOCK bank lock epc password
+                        Find(words[3]).Lock(int.Parse(words[1]), words[2] == "1", Bytes(words[4]));
                         return "OK";
                     case "KILL": // KILL epc password
                         Find(words[1]).Kill(Bytes(words[2]));
@@ -213,7 +213,6 @@ namespace Connect.Devices.Simulated
         {
             private readonly byte[][] _banks;
             private readonly bool[] _locked = new bool[4];
-            private readonly bool[] _permanent = new bool[4];
 
             public SimulatedTag(byte[] epc, int serial, byte[] user)
             {
@@ -234,29 +233,24 @@ namespace Connect.Devices.Simulated
                 get { return _banks[1].Skip(4).Take((_banks[1][2] >> 3) * 2).ToArray(); }
             }
 
-            public byte[] Read(int bank, int word, int count, byte[] password)
+            public byte[] Read(int bank, int word, int count)
             {
-                if (bank == 0 && _locked[0] && !password.SequenceEqual(AccessPassword))
-                    throw new InvalidOperationException("the passwords are locked");
                 return _banks[bank].Skip(word * 2).Take(Range(bank, word, count) * 2).ToArray();
             }
 
             public void Write(int bank, int word, byte[] data, byte[] password)
             {
-                if (_permanent[bank] || _locked[bank] && !password.SequenceEqual(AccessPassword))
+                if (_locked[bank] && !password.SequenceEqual(AccessPassword))
                     throw new InvalidOperationException("bank " + bank + " is locked");
                 Range(bank, word, data.Length / 2);
                 data.CopyTo(_banks[bank], word * 2);
             }
 
-            public void Lock(int bank, bool locked, bool permanent, byte[] password)
+            public void Lock(int bank, bool locked, byte[] password)
             {
                 if (!password.SequenceEqual(AccessPassword))
                     throw new InvalidOperationException("wrong access password");
-                if (_permanent[bank] && locked != _locked[bank])
-                    throw new InvalidOperationException("bank " + bank + " is locked for good");
                 _locked[bank] = locked;
-                _permanent[bank] = permanent;
             }
 
             public void Kill(byte[] password)

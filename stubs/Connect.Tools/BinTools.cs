@@ -67,7 +67,7 @@ namespace Connect.Tools
             ulong value = 0;
             for (int bit = 0; bit < 64; bit++)
             {
-                value = (value << 1) | (ulong)((data[offset + bit / 8] >> (7 - bit % 8)) & 1);
+                value = (value << 1) | (byte)((data[offset + bit / 8] >> (7 - bit % 8)) & 1);
             }
             return value;
         }

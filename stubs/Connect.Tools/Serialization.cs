@@ -36,7 +36,7 @@ namespace Connect.Tools.Serialization
         }
     }
 
-    /// <summary>A TimeSpan that XML holds as its text: milliseconds, or a number with ms, s, m or h.</summary>
+    /// <summary>A TimeSpan that XML holds as its text: milliseconds, or seconds with s.</summary>
     public class SerializableTimeSpan
     {
         public SerializableTimeSpan()
@@ -61,18 +61,8 @@ namespace Connect.Tools.Serialization
         public static SerializableTimeSpan Parse(string s)
         {
             s = s.Trim();
-            string[] units = { "ms", "s", "m", "h" };
-            double[] factors = { 1, 1000, 60000, 3600000 };
-            for (int i = 0; i < units.Length; i++)
-            {
-                if (s.EndsWith(units[i], StringComparison.OrdinalIgnoreCase))
-                {
-                    var number = double.Parse(s.Substring(0, s.Length - units[i].Length), CultureInfo.InvariantCulture);
-                    return new SerializableTimeSpan(TimeSpan.FromMilliseconds(number * factors[i]));
-                }
-            }
-            if (s.Contains(":"))
-                return new SerializableTimeSpan(TimeSpan.Parse(s, CultureInfo.InvariantCulture));
+            if (s.EndsWith("s"))
+                return new SerializableTimeSpan(TimeSpan.FromSeconds(double.Parse(s.Substring(0, s.Length - 1), CultureInfo.InvariantCulture)));
             return new SerializableTimeSpan(TimeSpan.FromMilliseconds(double.Parse(s, CultureInfo.InvariantCulture)));
         }
 

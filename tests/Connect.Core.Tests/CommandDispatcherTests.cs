@@ -40,11 +40,6 @@ namespace Connect.Core.Tests
             _listener.Stop();
         }
 
-        private static string Text(ProtocolMessage message)
-        {
-            return Encoding.ASCII.GetString(message.Data);
-        }
-
         [Fact]
         public void A_request_gets_its_response_while_a_notification_goes_to_its_own_queue()
         {
@@ -62,9 +57,9 @@ namespace Connect.Core.Tests
             var response = _dispatcher.SendRequest(SimulatedLineParser.Line("VERSION"));
             peer.Join();
 
-            Assert.Equal("OK 1.0", Text(response));
+            Assert.Equal("OK 1.0", SimulatedLineParser.Text(response));
             Assert.True(notified.Wait(2000));
-            Assert.Equal("!TAG 3000", Text(_dispatcher.ReceiveNotification(1000)));
+            Assert.Equal("!TAG 3000", SimulatedLineParser.Text(_dispatcher.ReceiveNotification(1000)));
             Assert.Null(_dispatcher.ReceiveNotification(50));
             Assert.True(rawData > 0);
             Assert.Equal("VERSION", _dispatcher.RequestString(SimulatedLineParser.Line("VERSION")));
@@ -103,7 +98,7 @@ namespace Connect.Core.Tests
 
             var response = _dispatcher.SendRequest(SimulatedLineParser.Line("INVENTORY"), 5000);
 
-            Assert.Equal("ABORTED", Text(response));
+            Assert.Equal("ABORTED", SimulatedLineParser.Text(response));
         }
 
         [Fact]

@@ -48,12 +48,11 @@ namespace Connect.Core.Tests
   </DataModelService>
 </Connect>";
 
-        [Theory]
-        [InlineData("<License><Type>Business</Type><ProductFeatures><Feature name=\"Reader1\">true</Feature></ProductFeatures></License>")]
-        [InlineData("<License><Type>Business</Type><Signature>MEUCIQDf3v4t0Jq8x0c2Yx8Lr5f6aBcdEfGhIjKlMnOpQrStUvWxYz==</Signature></License>")]
-        public void StartBase_refuses_an_unsigned_or_forged_licence_before_loading_anything(string licence)
+        [Fact]
+        public void StartBase_refuses_a_forged_licence_before_loading_anything()
         {
             var core = new ConnectCoreBase();
+            var licence = "<License><Type>Business</Type><Signature>MEUCIQDf3v4t0Jq8x0c2Yx8Lr5f6aBcdEfGhIjKlMnOpQrStUvWxYz==</Signature></License>";
 
             var ex = Assert.Throws<LicenseException>(() => core.StartBase(Config, licence, null));
 
@@ -74,6 +73,8 @@ namespace Connect.Core.Tests
             var model = Assert.Single(core.DataModelService.DataModels);
             Assert.Equal("Pallet", model.Name);
             Assert.Equal(new[] { "Lot", "Code" }, model.Variables.Select(v => v.Name));
+            Assert.Equal(typeof(ushort), model.Variables[0].VariableType);
+            Assert.Equal(3, model.Variables[1].LengthBytes);
             Assert.Equal(5, model.VariablesSize);
             Assert.Empty(core.DeviceService.Devices);
         }

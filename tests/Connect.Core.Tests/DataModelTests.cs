@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Connect.Core.DataModel;
-using Connect.Tools.Serialization;
 using Xunit;
 using Model = Connect.Core.DataModel.DataModel;
 
@@ -11,11 +10,6 @@ namespace Connect.Core.Tests
 {
     public class DataModelTests
     {
-        private static DataModelVariable Variable(string name, NativeDataType type, int length, int offset)
-        {
-            return RfidCoreTests.Variable(name, type, length, offset);
-        }
-
         private static Model Model(ModelByteOrder order, params DataModelVariable[] variables)
         {
             return new Model { Name = "M", ByteOrder = order, Variables = variables.ToList() };
@@ -25,8 +19,8 @@ namespace Connect.Core.Tests
         public void DataModel_sizes_follow_its_variables_and_the_base_offset()
         {
             var model = Model(ModelByteOrder.BigEndian,
-                Variable("A", NativeDataType.UInt16, 2, 0),
-                Variable("B", NativeDataType.UInt8, 1, 2),
+                RfidCoreTests.Variable("A", NativeDataType.UInt16, 2, 0),
+                RfidCoreTests.Variable("B", NativeDataType.UInt8, 1, 2),
                 new DataModelVariable { Name = "Label", DataModelVariableType = DataModelVariableType.Optical, Length = 4, NativeDataType = NativeDataType.String });
 
             Assert.Equal(3, model.HighestUsedByte);
@@ -46,7 +40,7 @@ namespace Connect.Core.Tests
         [Fact]
         public void DataModel_Clone_copies_every_variable_independently()
         {
-            var model = Model(ModelByteOrder.LittleEndian, Variable("A", NativeDataType.UInt16, 2, 0), Variable("B", NativeDataType.UInt8, 1, 2));
+            var model = Model(ModelByteOrder.LittleEndian, RfidCoreTests.Variable("A", NativeDataType.UInt16, 2, 0), RfidCoreTests.Variable("B", NativeDataType.UInt8, 1, 2));
 
             var clone = model.Clone();
             clone.Variables[1].Offset = 6;
@@ -58,29 +52,12 @@ namespace Connect.Core.Tests
         }
 
         [Fact]
-        public void DataModel_is_read_from_its_xml_as_DataModelService_does()
-        {
-            var service = new DataModelService();
-            service.Init(System.Xml.Linq.XElement.Parse("<DataModelService><DataModels>"
-                + "<DataModel><Name>Box</Name><Variables><DataModelVariable><Name>Weight</Name><CanWrite>true</CanWrite>"
-                + "<Length>4</Length><NativeDataType>Float</NativeDataType><Offset>0</Offset></DataModelVariable></Variables>"
-                + "<Size>8</Size><BaseOffset>2</BaseOffset></DataModel>"
-                + "</DataModels></DataModelService>"));
-
-            var model = Assert.Single(service.DataModels);
-            Assert.Equal("Box", model.Name);
-            Assert.Equal(2, model.BaseOffset);
-            Assert.Equal(typeof(float), model.Variables[0].VariableType);
-            Assert.Equal(4, model.Variables[0].LengthBytes);
-        }
-
-        [Fact]
         public void GetMappingBlocks_splits_at_a_free_page_and_rescues_shared_pages_for_writes()
         {
             var model = Model(ModelByteOrder.BigEndian,
-                Variable("A", NativeDataType.UInt16, 2, 0),
-                Variable("B", NativeDataType.UInt16, 2, 2),
-                Variable("C", NativeDataType.UInt8, 1, 12));
+                RfidCoreTests.Variable("A", NativeDataType.UInt16, 2, 0),
+                RfidCoreTests.Variable("B", NativeDataType.UInt16, 2, 2),
+                RfidCoreTests.Variable("C", NativeDataType.UInt8, 1, 12));
             var mapper = new DataModelMapper(model, 4);
 
             var write = mapper.GetMappingBlocks(new[] { "C", "A" }, false);
@@ -96,7 +73,7 @@ namespace Connect.Core.Tests
             Assert.Equal(2, block.MappingVariables[1].FirstPageOffset);
             Assert.Throws<DataModelException>(() => mapper.GetMappingBlocks(new[] { "Nope" }, true));
             Assert.Throws<DataModelException>(() => new DataModelMapper(
-                Model(ModelByteOrder.BigEndian, Variable("A", NativeDataType.UInt32, 4, 0), Variable("B", NativeDataType.UInt8, 1, 3)), 4));
+                Model(ModelByteOrder.BigEndian, RfidCoreTests.Variable("A", NativeDataType.UInt32, 4, 0), RfidCoreTests.Variable("B", NativeDataType.UInt8, 1, 3)), 4));
         }
 
         public static IEnumerable<object[]> Values()
@@ -122,7 +99,7 @@ namespace Connect.Core.Tests
         {
             foreach (var order in new[] { ModelByteOrder.BigEndian, ModelByteOrder.LittleEndian })
             {
-                var mapper = new DataModelMapper(Model(order, Variable("X", type, length, 1)), 4);
+                var mapper = new DataModelMapper(Model(order, RfidCoreTests.Variable("X", type, length, 1)), 4);
                 var variable = mapper.GetMappingBlocks(new[] { "X" }, true)[0].MappingVariables[0];
                 var buffer = new byte[16];
 
@@ -136,9 +113,9 @@ namespace Connect.Core.Tests
         [Fact]
         public void Numbers_are_laid_out_in_the_model_byte_order_and_dates_as_bcd()
         {
-            var big = new DataModelMapper(Model(ModelByteOrder.BigEndian, Variable("X", NativeDataType.UInt16, 2, 0)), 2);
-            var little = new DataModelMapper(Model(ModelByteOrder.LittleEndian, Variable("X", NativeDataType.UInt16, 2, 0)), 2);
-            var date = new DataModelMapper(Model(ModelByteOrder.BigEndian, Variable("D", NativeDataType.Date, 4, 0)), 2);
+            var big = new DataModelMapper(Model(ModelByteOrder.BigEndian, RfidCoreTests.Variable("X", NativeDataType.UInt16, 2, 0)), 2);
+            var little = new DataModelMapper(Model(ModelByteOrder.LittleEndian, RfidCoreTests.Variable("X", NativeDataType.UInt16, 2, 0)), 2);
+            var date = new DataModelMapper(Model(ModelByteOrder.BigEndian, RfidCoreTests.Variable("D", NativeDataType.Date, 4, 0)), 2);
             var bigBytes = new byte[2];
             var littleBytes = new byte[2];
             var dateBytes = new byte[4];
@@ -156,9 +133,9 @@ namespace Connect.Core.Tests
         public void Illegal_characters_are_refused_and_an_invalid_bcd_date_reads_as_1970()
         {
             var mapper = new DataModelMapper(Model(ModelByteOrder.BigEndian,
-                Variable("S6", NativeDataType.String6Bit, 4, 0),
-                Variable("S4", NativeDataType.String4Bit, 2, 4),
-                Variable("D", NativeDataType.Date, 4, 6)), 2);
+                RfidCoreTests.Variable("S6", NativeDataType.String6Bit, 4, 0),
+                RfidCoreTests.Variable("S4", NativeDataType.String4Bit, 2, 4),
+                RfidCoreTests.Variable("D", NativeDataType.Date, 4, 6)), 2);
             var variables = mapper.GetMappingBlocks(new[] { "S6", "S4", "D" }, true)[0].MappingVariables;
             var buffer = new byte[10];
 
@@ -171,9 +148,9 @@ namespace Connect.Core.Tests
         [Fact]
         public void FieldCollection_sets_known_fields_and_tracks_dirty_and_writeable_ones()
         {
-            var readOnly = Variable("Serial", NativeDataType.UInt32, 4, 2);
+            var readOnly = RfidCoreTests.Variable("Serial", NativeDataType.UInt32, 4, 2);
             readOnly.CanWrite = false;
-            var fields = new FieldCollection(Model(ModelByteOrder.BigEndian, Variable("Lot", NativeDataType.UInt16, 2, 0), readOnly));
+            var fields = new FieldCollection(Model(ModelByteOrder.BigEndian, RfidCoreTests.Variable("Lot", NativeDataType.UInt16, 2, 0), readOnly));
 
             fields.SetAll(new Hashtable { { "UID", "ignored" }, { "Lot", 7 } });
 

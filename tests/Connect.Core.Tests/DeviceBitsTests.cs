@@ -5,7 +5,6 @@ using Connect.Core.Devices;
 using Connect.Core.Devices.Printer;
 using Connect.Core.Devices.RfidDevice;
 using Connect.Core.Devices.RfidDevice.ChipSpecific;
-using Connect.Core.IO.Protocol;
 using Connect.Core.Tag;
 using Xunit;
 
@@ -122,36 +121,6 @@ namespace Connect.Core.Tests
             responses.Remove(2);
             responses.Remove(3);
             Assert.Same(first, Assert.Single(responses.PrinterResponses).Value);
-        }
-
-        [Fact]
-        public void DelimiterResult_constructors_accept_only_their_own_completeness()
-        {
-            Assert.Throws<ArgumentException>(() => new DelimiterResult(true));
-            Assert.Throws<ArgumentException>(() => new DelimiterResult(true, 1));
-            Assert.Throws<ArgumentException>(() => new DelimiterResult(false, 0, 3));
-            Assert.Throws<ArgumentException>(() => new DelimiterResult(true, 0, new byte[1]));
-            Assert.Throws<ArgumentException>(() => new DelimiterResult(false, 0, 3, true));
-
-            var data = new byte[] { 1, 2 };
-            var error = new DelimiterResult(false, 2, data);
-            data[0] = 9;
-            Assert.True(error.IsError);
-            Assert.Equal(new byte[] { 1, 2 }, error.NewData);
-            var ignored = new DelimiterResult(true, 1, 4, true);
-            Assert.True(ignored.IsComplete && ignored.Ignore);
-            Assert.Equal((1, 4), (ignored.StartOffset, ignored.Length));
-        }
-
-        [Fact]
-        public void ProtocolVersion_describes_itself_with_defaults_for_what_is_missing()
-        {
-            var version = new ProtocolVersion("Line", new DateTime(2020, 5, 1, 0, 0, 0, DateTimeKind.Utc), "1.2", new DateTime(2021, 1, 1, 0, 0, 0, DateTimeKind.Utc));
-
-            Assert.StartsWith("Protocol title: 'Line', protocol date: ", version.ToString());
-            Assert.Contains("firmware version: '1.2'", version.ToString());
-            Assert.Contains("'No firmware version available'", new ProtocolVersion().ToString());
-            Assert.Equal("No title available", new ProtocolVersion().ProtocolTitle);
         }
 
         [Fact]

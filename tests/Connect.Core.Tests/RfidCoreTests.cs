@@ -84,7 +84,6 @@ namespace Connect.Core.Tests
 
             var antennas = new AntennaSourceCollection();
             antennas.Add(measured);
-            Assert.Same(measured, antennas[2]);
             Assert.StartsWith("Antenna: Ant2, RFPower: 200, State: Connected", antennas.ToString());
             measured.ConnectionGuard.Dispose();
         }

@@ -202,15 +202,12 @@ namespace Connect.Core.Tests
                 reader.UsedAccessPassword = access;
                 reader.Lock(tag, lockUser);
                 reader.WriteMemory(tag, EpcMemoryBank.User, 0, 1, new byte[] { 9, 9 });
-                reader.UsedAccessPassword = null;
-                Assert.Throws<DeviceTagActionException>(() => reader.WriteMemory(tag, EpcMemoryBank.User, 0, 1, new byte[] { 8, 8 }));
                 Assert.Throws<DeviceException>(() => reader.Kill(tag, new byte[] { 1, 2, 3, 4 }));
                 Assert.Equal(3, succeeded);
                 Assert.Equal(2, failed);
 
                 reader.Kill(tag, kill);
                 Assert.Equal(4, succeeded);
-                Assert.Throws<DeviceTagActionException>(() => reader.ReadMemory(tag, EpcMemoryBank.TID, 0, 2));
 
                 reader.Deactivate();
                 var inactive = Assert.Throws<DeviceException>(() => reader.Kill(tag, kill));

@@ -8,11 +8,6 @@ namespace Connect.Core.Devices.RfidDevice
     {
         private readonly AntennaSourceParameters _parameters;
 
-        public AntennaSource()
-            : this(new AntennaSourceParameters())
-        {
-        }
-
         public AntennaSource(AntennaSourceParameters parameters)
         {
             _parameters = parameters;
