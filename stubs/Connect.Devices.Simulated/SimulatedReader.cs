@@ -123,7 +123,7 @@ namespace Connect.Devices.Simulated
 
         private byte[] ReadBank(IDataModelTag tag, EpcMemoryBank bank, int word, int count)
         {
-            return BinTools.GetBytesFromHexString(Request("READ " + (int)bank + " " + word + " " + count + " " + tag.Identifier + " " + Password()));
+            return BinTools.GetBytesFromHexString(Request("READ " + (int)bank + " " + word + " " + count + " " + tag.Identifier));
         }
 
         private void WriteBank(IDataModelTag tag, EpcMemoryBank bank, int word, int count, byte[] data)

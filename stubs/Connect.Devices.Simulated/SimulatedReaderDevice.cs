@@ -170,7 +170,7 @@ namespace Connect.Devices.Simulated
                         return "OK " + Version;
                     case "PING":
                         return "OK";
-                    case "READ": // READ bank word count epc password
+                    case "READ": // READ bank word count epc
                         return "OK " + Convert.ToHexString(Find(words[4]).Read(int.Parse(words[1]), int.Parse(words[2]), int.Parse(words[3])));
                     case "WRITE": // WRITE bank word epc data password
                         Find(words[3]).Write(int.Parse(words[1]), int.Parse(words[2]), Bytes(words[4]), Bytes(words[5]));
