@@ -194,12 +194,9 @@ namespace Connect.Core.DataModel
                 int highestUsedByte = 0;
                 foreach (DataModelVariable var in this.WriteVariables)
                 {
-                    // A variable only moves the end mark when it starts at or after the current
-                    // end, so the result depends on list order. With (offset 0, length 4) then
-                    // (offset 2, length 4), the second starts before 4 and is skipped, giving 4
-                    // rather than 6.
-                    if (highestUsedByte <= var.Offset)
-                        highestUsedByte = var.Offset + var.LengthBytes;
+                    // The furthest end of any variable counts, whatever the list order. With
+                    // (offset 2, length 4) then (offset 0, length 4) the result is 6.
+                    highestUsedByte = Math.Max(highestUsedByte, var.Offset + var.LengthBytes);
                 }
                 // Base offset is added once at the end, so with no write variables the result is
                 // just the base offset.

@@ -57,9 +57,8 @@ namespace Connect.Core.DataModel
 
             // Example: BaseOffset 6 with 4-byte pages puts FirstPage at 1.
             FirstPage = Baseoffset/blockSize;
-            // The variable's LastPage is taken relative to the base, so the base page count is
-            // added to make it absolute.
-            LastPage = Variables.Last().LastPage(Baseoffset, blockSize) + (Baseoffset/blockSize);
+            // The variable's LastPage already counts the base offset, so it is absolute.
+            LastPage = Variables.Last().LastPage(Baseoffset, blockSize);
 
             // Layout validation happens after sorting and indexing because IsValidLayout walks
             // neighbours by Index.
@@ -191,14 +190,16 @@ namespace Connect.Core.DataModel
                         mappingBlocks.Add(mappingBlock);
                         mappingBlock = new MappingBlock {MappingVariables = new List<MappingVariable>()};
                     }
-                    // Two requested variables share a page, but another model variable lies
-                    // between them by Index, so that shared page holds foreign data and is
-                    // rescued.
-                    if (dataModelVariable.LastPage(Baseoffset, BlockSize) == nextDataModelVariable.FirstPage(Baseoffset, BlockSize) && dataModelVariable.Index != nextDataModelVariable.Index - 1 && !readOnly)
+                    // Two requested variables share a page or lie on adjacent pages, but another
+                    // model variable lies between them by Index, so the pages holding its bytes
+                    // are rescued: the last page of this variable and the first of the next.
+                    if (dataModelVariable.LastPage(Baseoffset, BlockSize) >= nextDataModelVariable.FirstPage(Baseoffset, BlockSize) - 1 && dataModelVariable.Index != nextDataModelVariable.Index - 1 && !readOnly)
                     {
-                        if (!mappingBlock.RescuePageList.Contains(mappingVariable.LastPage))
+                        RescueLastPage(dataModelVariable, mappingVariable, mappingBlock);
+                        var nextFirstPage = nextDataModelVariable.FirstPage(Baseoffset, BlockSize) - mappingBlock.FirstPage;
+                        if (nextDataModelVariable.FirstPageWaste(Baseoffset, BlockSize) > 0 && !mappingBlock.RescuePageList.Contains(nextFirstPage))
                         {
-                            mappingBlock.RescuePageList.Add(mappingVariable.LastPage);
+                            mappingBlock.RescuePageList.Add(nextFirstPage);
                         }
                     }
                 }
@@ -463,7 +464,7 @@ namespace Connect.Core.DataModel
                 {
                     if (IsString(rawValue))
                     {
-                        rawValue = float.Parse((string) rawValue);
+                        rawValue = float.Parse((string) rawValue, FormatInfo);
                     }
 
                     var float32Bit = (float) rawValue;
@@ -482,7 +483,7 @@ namespace Connect.Core.DataModel
                 {
                     if (IsString(rawValue))
                     {
-                        rawValue = double.Parse((string) rawValue);
+                        rawValue = double.Parse((string) rawValue, FormatInfo);
                     }
 
                     var float64Bit = (double) rawValue;

@@ -479,11 +479,11 @@ namespace Connect.Core.DataModel
                 }
                 else if (type == typeof(System.Single))
                 {
-                    return defaultString == String.Empty ? 0f : Single.Parse(defaultString);
+                    return defaultString == String.Empty ? 0f : Single.Parse(defaultString, CultureInfo.InvariantCulture);
                 }
                 else if (type == typeof(System.Double))
                 {
-                    return defaultString == String.Empty ? 0d : Double.Parse(defaultString);
+                    return defaultString == String.Empty ? 0d : Double.Parse(defaultString, CultureInfo.InvariantCulture);
                 }
                 else if (this._nativeDataType == NativeDataType.Date)
                 {

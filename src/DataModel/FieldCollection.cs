@@ -1,5 +1,7 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Connect.Core.DataModel
@@ -59,8 +61,9 @@ namespace Connect.Core.DataModel
                     }
 
                     // Every value is stored as its string form, whatever the variable type, and
-                    // that sets Dirty; a null value in the dictionary throws here.
-                    this[key].Value = variables[key].ToString();
+                    // that sets Dirty. Numbers are written with the invariant format that the mapper
+                    // reads; a null value becomes an empty string.
+                    this[key].Value = Convert.ToString(variables[key], NumberFormatInfo.InvariantInfo);
                 }
             }
         }
@@ -196,19 +199,17 @@ namespace Connect.Core.DataModel
                 content += "[Key='" + name + "', Value='" + this[name].Value + "']\n";
             }
 
-            // Trims the last two characters of the listing, that is the final newline and the
-            // closing bracket before it.
-            return base.ToString() + "\nContent:\n" + (content.Length >= 2 ? content.Substring(0, content.Length - 2) : content);
+            // Trims the final newline of the listing.
+            return base.ToString() + "\nContent:\n" + (content.Length >= 1 ? content.Substring(0, content.Length - 1) : content);
         }
 
         public object Clone()
         {
-            // The constructor builds fresh Fields from the model, which are then replaced by a new
-            // dictionary holding the same Field instances, so the clone shares every Field and its
-            // value and Dirty flag with this collection.
+            // Each Field is copied with its value and Dirty flag, so changing the clone leaves this
+            // collection as it is.
             FieldCollection clone = new FieldCollection(this._dataModel)
             {
-                _data = new Dictionary<string, Field>(this._data)
+                _data = this._data.ToDictionary(d => d.Key, d => new Field(d.Value.DataModelVariable) { Value = d.Value.Value, Dirty = d.Value.Dirty })
             };
 
             return clone;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Connect.Core.DataModel;
 using Xunit;
@@ -72,6 +73,17 @@ namespace Connect.Core.Tests
             Assert.Null(block.RescuePageList);
             Assert.Equal(2, block.MappingVariables[1].FirstPageOffset);
             Assert.Throws<DataModelException>(() => mapper.GetMappingBlocks(new[] { "Nope" }, true));
+
+            // A and C on adjacent pages, B between them on both: both pages hold B's bytes.
+            var between = Model(ModelByteOrder.BigEndian,
+                RfidCoreTests.Variable("A", NativeDataType.UInt16, 2, 0),
+                RfidCoreTests.Variable("B", NativeDataType.UInt32, 4, 2),
+                RfidCoreTests.Variable("C", NativeDataType.UInt16, 2, 6));
+            between.Size = 12;
+            between.BaseOffset = 4;
+            var betweenMapper = new DataModelMapper(between, 4);
+            Assert.Equal((1, 2), (betweenMapper.FirstPage, betweenMapper.LastPage));
+            Assert.Equal(new[] { 0, 1 }, Assert.Single(betweenMapper.GetMappingBlocks(new[] { "A", "C" }, false)).RescuePageList);
             Assert.Throws<DataModelException>(() => new DataModelMapper(
                 Model(ModelByteOrder.BigEndian, RfidCoreTests.Variable("A", NativeDataType.UInt32, 4, 0), RfidCoreTests.Variable("B", NativeDataType.UInt8, 1, 3)), 4));
         }
@@ -127,6 +139,29 @@ namespace Connect.Core.Tests
             Assert.Equal(new byte[] { 0xBE, 0xEF }, bigBytes);
             Assert.Equal(new byte[] { 0xEF, 0xBE }, littleBytes);
             Assert.Equal(new byte[] { 0x07, 0x03, 0x20, 0x24 }, dateBytes);
+
+            // Numeric text uses "." whatever the machine culture.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var realModel = Model(ModelByteOrder.BigEndian, RfidCoreTests.Variable("F", NativeDataType.Float, 4, 0), RfidCoreTests.Variable("D", NativeDataType.Double, 8, 4));
+                var real = new DataModelMapper(realModel, 4);
+                var reals = real.GetMappingBlocks(new[] { "F", "D" }, true)[0].MappingVariables;
+                var realBytes = new byte[12];
+                var fields = new FieldCollection(realModel);
+                fields.SetAll(new Hashtable { { "D", -2.25 } });
+
+                real.MapDataToBytes(reals[0], "1.5", realBytes);
+                real.MapDataToBytes(reals[1], fields["D"].Value, realBytes);
+
+                Assert.Equal(1.5f, real.MapBytesToData(reals[0], realBytes));
+                Assert.Equal(-2.25, real.MapBytesToData(reals[1], realBytes));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -159,6 +194,11 @@ namespace Connect.Core.Tests
             Assert.Equal(new[] { "Lot" }, fields.GetWriteableFields().Cast<Field>().Select(f => f.DataModelVariable.Name));
             Assert.Throws<DataModelException>(() => fields.SetAll(new Hashtable { { "Nope", 1 } }));
             Assert.Throws<DataModelException>(() => fields["Nope"]);
+            var clone = (FieldCollection)fields.Clone();
+            clone["Lot"].Value = "8";
+            clone.SetDirtyFlags(false);
+            Assert.Equal("7", fields["Lot"].Value);
+            Assert.True(fields["Lot"].Dirty);
             fields.SetDirtyFlags(false);
             Assert.Empty(fields.GetDirtyFields());
             Assert.Equal(new object[] { "7", 0u }, fields.Values.Cast<object>());
