@@ -62,9 +62,8 @@ namespace Connect.Core
         }
 
         /// <summary>
-        /// Each Devices element loads its devices, attaches data models and starts all registered
-        /// devices; with several Devices elements, devices loaded earlier are offered to
-        /// StartDevices again, and DeviceInfo's Started flag keeps them from starting twice.
+        /// Each Devices element loads its devices and attaches data models; then all registered
+        /// devices are started at once, so one waiter raises DeviceServiceFinished.
         /// </summary>
         public void Init(DataModelService dataModelService)
         {
@@ -74,8 +73,8 @@ namespace Connect.Core
                     continue;
                 LoadDeviceInfos(device, null);
                 LoadDeviceDatamodels(dataModelService);
-                StartDevices();
             }
+            StartDevices();
             if (Devices.Count == 0)
             {
                 _logger.Warn("No devices are registered.");
@@ -148,7 +147,15 @@ namespace Connect.Core
 
             foreach (var deviceTask in this._deviceTasks)
             {
-                deviceTask.Wait(deviceStopWaitTime);
+                try
+                {
+                    deviceTask.Wait(deviceStopWaitTime);
+                }
+                catch (AggregateException e)
+                {
+                    // A device whose Init or Start threw is logged; the other tasks are still waited.
+                    _logger.Warn("Device task failed.", e);
+                }
             }
             // Set only after all waits, so a second call made while this one runs repeats the
             // loop; DeviceInfo skips devices already disposed.
@@ -248,7 +255,7 @@ namespace Connect.Core
             var ourConfig =
                 xmlConfig.Descendants()
                       .FirstOrDefault(tag => tag.Name == deviceClass.Name);
-                var sConfig = ourConfig.ToString();
+                var sConfig = ourConfig?.ToString() ?? throw new DeviceException($"Config node '{deviceClass.Name}' missing for device '{name}'!");
             IDevice device = SerializationHelper.Deserialize<IDevice>(deviceClass, sConfig);
             device.Name = name;
 
@@ -267,7 +274,7 @@ namespace Connect.Core
 
                 // Transport types resolve only from the Connect.Core.Windows assembly loaded in
                 // the constructor.
-                var transportType = _transportAssembly.GetType(transportTypeNode.Value);
+                var transportType = _transportAssembly?.GetType(transportTypeNode.Value);
 
                 if (transportType == null)
                     throw new DeviceException("Type of Transport Configuration is null!");
@@ -291,13 +298,15 @@ namespace Connect.Core
         }
 
         /// <summary>
-        /// Guards one device's Init, Start and Dispose with a lock and flags so each runs at most
-        /// once. Equality and hash use only Name.
+        /// Guards one device's Init and Start with a lock, Dispose with a lock of its own, and
+        /// flags so each runs at most once. Equality and hash use only Name.
         /// </summary>
         public class DeviceInfo
         {
             ILog _logger = LogManager.GetLogger(typeof(DeviceInfo));
             private object _lock = new object();
+            // Dispose has its own lock, so it can end a device whose Start blocks until disposal.
+            private object _disposeLock = new object();
 
             public string Name { get; set; }
 
@@ -357,7 +366,7 @@ namespace Connect.Core
 
             public void Dispose()
             {
-                lock (_lock)
+                lock (_disposeLock)
                 {
                     if (Disposed) return;
                     Disposed = true;

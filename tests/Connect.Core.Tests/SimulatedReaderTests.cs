@@ -3,10 +3,15 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
 using System.Xml.Linq;
+using Connect.Core.DataModel;
 using Connect.Core.Devices;
+using Connect.Core.Devices.Events;
 using Connect.Core.Devices.RfidDevice;
 using Connect.Core.Devices.RfidDevice.ChipSpecific;
+using Connect.Core.IO.Transport;
 using Connect.Core.Tag;
 using Connect.Core.Windows;
 using Connect.Devices.Simulated;
@@ -90,8 +95,45 @@ namespace Connect.Core.Tests
         }
     }
 
+    /// <summary>A device whose Init fails when asked to and whose Start blocks until it is disposed.</summary>
+    public class BlockingDevice : IDevice
+    {
+        public static readonly ManualResetEventSlim Starting = new ManualResetEventSlim();
+        private readonly ManualResetEventSlim _disposed = new ManualResetEventSlim();
+        public string Name { get; set; }
+        public bool FailInit { get; set; }
+        [XmlIgnore] public ITransport Transport { get; set; }
+        public bool Active => false;
+        public event EventHandler<ActivationStatusChangedEventArgs> ActivationStatusChanged { add { } remove { } }
+        public void Activate() { }
+        public void Activate(int timeout) { }
+        public void Deactivate() { }
+        public void Init() { if (FailInit) throw new DeviceException("Init failed."); }
+        public void Start() { Starting.Set(); _disposed.Wait(); }
+        public void Dispose() { _disposed.Set(); }
+    }
+
     public class SimulatedReaderTests
     {
+        [Fact]
+        public void DeviceService_with_two_Devices_elements_finishes_once_and_disposes_a_blocked_and_a_failed_device()
+        {
+            Func<string, string, string> device = (name, failInit) => $@"<Devices><Device name=""{name}"">
+  <Type>Connect.Core.Tests.BlockingDevice, Connect.Core.Tests</Type>
+  <BlockingDevice><FailInit>{failInit}</FailInit></BlockingDevice>
+</Device></Devices>";
+            var service = new DeviceService(true) { Config = XElement.Parse("<DeviceService>" + device("Failing", "true") + device("Blocking", "false") + "</DeviceService>") };
+            var finished = 0;
+            service.DeviceServiceFinished += () => Interlocked.Increment(ref finished);
+
+            service.Init(new DataModelService());
+            Assert.True(BlockingDevice.Starting.Wait(5000));
+            Assert.True(Task.Run(service.Dispose).Wait(5000));
+
+            Thread.Sleep(500);
+            Assert.Equal(1, finished);
+        }
+
         [Fact]
         public void DeviceService_creates_starts_and_connects_the_configured_reader()
         {
