@@ -55,7 +55,8 @@ namespace Connect.Core.Devices
         protected readonly object _transportLock = new object();
 
         /// <summary>
-        /// Serialises Activate, Deactivate and Init. _deviceLock below is taken only by Dispose.
+        /// Serialises Activate, Deactivate, Init and the activation timer. _deviceLock below is taken
+        /// only by Dispose.
         /// </summary>
         private readonly object _lifecycleLock = new object();
         private readonly object _deviceLock = new object();
@@ -573,8 +574,13 @@ namespace Connect.Core.Devices
             }
             catch (Exception ex)
             {
+                // Nobody waits on this task, so a required connection that fails is reported
+                // through DeviceError.
                 if (ConnectRequired)
-                    throw new DeviceException("Connect of device failed at " + GetConnectionInfo() + ".", ex);
+                {
+                    OnDeviceError(new DeviceErrorEventArgs(new DeviceException("Connect of device failed at " + GetConnectionInfo() + ".", ex)));
+                    return;
+                }
 
                 _logger.Warn("Failed to connect device " + Name + " at " + GetConnectionInfo() + ". "
                     + "Device is configured that a connection is not required on startup, connection attempts will be made at regular intervals.", ex);
@@ -690,19 +696,23 @@ namespace Connect.Core.Devices
         /// </exception>
         public void Activate(int timeout)
         {
-            // If activation throws, the timer is neither created nor restarted.
-            Activate();
+            // The lock keeps AutoDeactivate from dropping the timer while it is restarted here.
+            lock (_lifecycleLock)
+            {
+                // If activation throws, the timer is neither created nor restarted.
+                Activate();
 
-            if (_activeTimer != null)
-            {
-                // One-shot timer: with timeout 3000 it fires AutoDeactivate once, 3 s after the
-                // latest call, and every later call restarts the countdown.
-                _activeTimer.Change(timeout, Timeout.Infinite);
-            }
-            else
-            {
-                _activeTimer = new SequentialTask(AutoDeactivate, timeout, Timeout.Infinite);
-                _activeTimer.Name = "ActiveTimer";
+                if (_activeTimer != null)
+                {
+                    // One-shot timer: with timeout 3000 it fires AutoDeactivate once, 3 s after the
+                    // latest call, and every later call restarts the countdown.
+                    _activeTimer.Change(timeout, Timeout.Infinite);
+                }
+                else
+                {
+                    _activeTimer = new SequentialTask(AutoDeactivate, timeout, Timeout.Infinite);
+                    _activeTimer.Name = "ActiveTimer";
+                }
             }
         }
         
@@ -1266,20 +1276,23 @@ namespace Connect.Core.Devices
         /// </summary>
         private void AutoDeactivate()
         {
-            try
+            lock (_lifecycleLock)
             {
-                Deactivate();
-            }
-            catch (Exception ex)
-            {
-                _logger.Warn("Unexpected error during AutoDeactivate of device.", ex);
-            }
-            finally
-            {
-                // Stops the timer and drops it, so the next Activate(timeout) creates a new one.
-                _activeTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                try
+                {
+                    Deactivate();
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warn("Unexpected error during AutoDeactivate of device.", ex);
+                }
+                finally
+                {
+                    // Disposes the timer and drops it, so the next Activate(timeout) creates a new one.
+                    _activeTimer.Dispose();
 
-                _activeTimer = null;
+                    _activeTimer = null;
+                }
             }
         }
 

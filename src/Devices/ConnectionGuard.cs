@@ -334,20 +334,20 @@ namespace Connect.Core.Devices
         {
             lock (_lifecycleLock)
             {
-                // Every Connect replaces the poller with a new one that is stopped (-1, -1). The
-                // old poller is disposed only by Disconnect or Dispose.
-                _connectionStatusPoller = new SequentialTask(ProbeConnectionStatusTimer, -1, -1);
-                if (_deviceName != null)
-                {
-                    _connectionStatusPoller.Name = "ConnectionStatusPoller_" + _deviceName;
-                }
                 _logger.Debug("Trying to connect " + (_internalId < 0 ? "device " + _deviceName : "antenna " + _internalId));
-                // The replacement poller has already been created before this early return, so a
-                // repeated Connect still swaps the poller object.
+                // A repeated Connect returns before the poller is touched, so the running poller
+                // stays the one that Disconnect and Dispose stop.
                 if (Connected)
                 {
                     _logger.Debug((_internalId < 0 ? "Device "+_deviceName : "Antenna "+_internalId) + " already connected, returning");
                     return;
+                }
+                // Every other Connect replaces the poller with a new one that is stopped (-1, -1).
+                // The old poller is disposed only by Disconnect or Dispose.
+                _connectionStatusPoller = new SequentialTask(ProbeConnectionStatusTimer, -1, -1);
+                if (_deviceName != null)
+                {
+                    _connectionStatusPoller.Name = "ConnectionStatusPoller_" + _deviceName;
                 }
                 // Timer probes are stopped first so a probe cannot report a loss while transports
                 // are being rebuilt.
@@ -631,8 +631,9 @@ namespace Connect.Core.Devices
             lock (_syncLock)
             {
                 // Reset before the task starts, so an earlier StopReconnect does not end the new
-                // loop at once.
+                // loop at once, and a signal left by an earlier loop does not end the next wait.
                 _exitReconnectThread = false;
+                _reconnectFinshedEvent.Reset();
             
                 ReconnectThread = Task.Factory.StartNew(Reconnect);
                 // Reconnecting is set after the task is queued. The loop cannot get _syncLock
@@ -661,6 +662,9 @@ namespace Connect.Core.Devices
             if (Reconnecting)
             {
                 StopReconnect();
+                // A connect attempt may outlast StopReconnect's wait; the loop ends at its next
+                // check, before the guard below is torn down.
+                ReconnectThread.Wait();
                 // Dropping the task reference means a later StopReconnect will not wait on the
                 // event disposed below.
                 ReconnectThread = null;
@@ -802,6 +806,7 @@ namespace Connect.Core.Devices
                 if (Suspended)
                 {
                     _logger.Debug("Device is suspended, doing no reconnect");
+                    ClearReconnecting();
                     return;
                 }
 
@@ -830,6 +835,10 @@ namespace Connect.Core.Devices
                                 // flags are set. Connect is never called, so the device is not
                                 // reconnected as a whole.
                                 SetConnected();
+                                // Disconnect above disposed the poller, so a new one probes the
+                                // antenna from now on.
+                                _connectionStatusPoller = new SequentialTask(ProbeConnectionStatusTimer, -1, -1);
+                                SetConnectionStatusPollerTime(_connectionStatusPollInterval + _firstProbeDelay, _connectionStatusPollInterval);
                                 OnConnectionChanged(Connected);
                                 _logger.Info("Reconnect to antenna " + _internalId + " of device " + _deviceName + " succeeded.");
                             }

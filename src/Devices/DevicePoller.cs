@@ -99,6 +99,13 @@ namespace Connect.Core.Devices
 						break;
 					}
 					_workDoneEvent.Reset();
+					// A Stop that came after the wait above has already seen the done signal, so
+					// this round is skipped.
+					if (!_workEvent.WaitOne(0))
+					{
+						_workDoneEvent.Set();
+						continue;
+					}
 					if (_pollWorker != null)
 					{
 						_pollWorker();

@@ -169,7 +169,43 @@ namespace Connect.Core.Tests
 
             Assert.Equal(new[] { true, false, true }, changes.Take(3));
             Assert.Equal(3, connects);
+
+            // The loop that ended above leaves no signal behind, so Suspend waits for the running one.
+            failConnect = true;
+            guard.ReportConnectionStatus(false, new DeviceException("lost again"));
+            guard.Suspend();
+            Assert.False(guard.Reconnecting);
+            // A reconnect started while suspended ends at once and is no longer flagged.
+            guard.StartReconnect();
+            guard.ReconnectThread.Wait();
+            Assert.False(guard.Reconnecting);
             guard.Dispose();
+            Assert.False(guard.Connected);
+        }
+
+        [Fact]
+        public void An_antenna_guard_probes_again_after_a_reconnect_and_Dispose_waits_for_a_slow_one()
+        {
+            var probes = 0;
+            var slow = false;
+            var guard = new ConnectionGuard(null, null, null, id => { if (slow) Thread.Sleep(1500); Interlocked.Increment(ref probes); return true; },
+                null, null, null, null, "Reader", 0, 0);
+            guard.ConnectionStatusPollInterval = TimeSpan.FromMilliseconds(50);
+            guard.ReconnectInterval = TimeSpan.FromMilliseconds(50);
+            guard.Connect();
+
+            guard.ReportConnectionStatus(false, new DeviceException("lost"));
+            SimulatedSetup.WaitUntil(() => guard.Connected && !guard.Reconnecting);
+            var reconnected = probes;
+            SimulatedSetup.WaitUntil(() => probes > reconnected + 2);
+
+            guard.ConnectionStatusPollInterval = TimeSpan.FromSeconds(30);
+            slow = true;
+            guard.ReportConnectionStatus(false, new DeviceException("lost"));
+            var loop = guard.ReconnectThread;
+            Thread.Sleep(100);
+            guard.Dispose();
+            Assert.True(loop.IsCompleted && !loop.IsFaulted);
             Assert.False(guard.Connected);
         }
     }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
@@ -111,6 +113,11 @@ namespace Connect.Core.Tests
         public void Init() { if (FailInit) throw new DeviceException("Init failed."); }
         public void Start() { Starting.Set(); _disposed.Wait(); }
         public void Dispose() { _disposed.Set(); }
+    }
+
+    public class LsbFirstReader : SimulatedReader
+    {
+        protected override bool MsbFirst => false;
     }
 
     public class SimulatedReaderTests
@@ -274,7 +281,37 @@ namespace Connect.Core.Tests
                 Assert.Equal(2, config.PrivateMemoryBlocks);
                 Assert.Equal(new byte[] { 1, 2, 3, 4 }, reader.ReadMemory(tag, EpcMemoryBank.EPC, reader.PasswordOffset, 2));
                 Assert.Equal(new NXPG2iLPlus(false, false, false, true, true, false, true, false).ToUShort(), reader.NXPGetStatus(tag).ToUShort());
+
+                // A reader whose words are LSB first reads the status back the way it wrote it.
+                var lsb = new TestCore(SimulatedSetup.Config(setup.Device.Port, true)
+                    .Replace("Connect.Devices.Simulated.SimulatedReader", typeof(LsbFirstReader).AssemblyQualifiedName).Replace("SimulatedReader>", "LsbFirstReader>"));
+                var lsbReader = (LsbFirstReader)lsb.DeviceService.GetDevice("Reader1");
+                SimulatedSetup.WaitUntil(() => lsbReader.Initialized && lsbReader.Connected);
+                lsbReader.NXPSetStatus(tag, new NXPG2iLPlus(true, false, false, false, false, false, false, false));
+                Assert.Equal(new NXPG2iLPlus(true, false, false, false, false, false, false, false).ToUShort(), lsbReader.NXPGetStatus(tag).ToUShort());
+                lsb.DeviceService.Dispose();
             }
+        }
+
+        [Fact]
+        public void A_required_connection_that_fails_on_an_async_start_is_reported_as_DeviceError()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var devices = XDocument.Parse(SimulatedSetup.Config(closedPort, true)).Descendants("Devices").Single();
+            devices.Descendants("SimulatedReader").Single().Add(new XElement("ConnectRequired", "true"));
+            var service = new DeviceService(true);
+            service.LoadDeviceInfos(devices, null);
+            var errors = new ConcurrentQueue<Exception>();
+            ((SimulatedReader)service.GetDevice("Reader1")).DeviceError += (s, e) => errors.Enqueue(e.Exception);
+
+            service.StartDevices();
+
+            SimulatedSetup.WaitUntil(() => errors.Count == 1);
+            Assert.StartsWith("Connect of device failed", Assert.IsType<DeviceException>(errors.Single()).Message);
+            service.Dispose();
         }
 
         [Fact]

@@ -545,7 +545,7 @@ namespace Connect.Core.Devices.RfidDevice
             // selection-only handler gives NotSupportedException.
             if (this.WriteMemoryBankHandler != null)
             {
-                if (data.Length > this.MaxWriteBlockCount)
+                if (count > this.MaxWriteBlockCount)
                 {
                     //to multiple writes
                     DataBuffer buffer = new DataBuffer(data);
@@ -580,7 +580,7 @@ namespace Connect.Core.Devices.RfidDevice
             if (((selectionMask == null) && (this.WriteMemoryBankHandler != null)) ||
                 ((selectionMask != null) && (this.WriteMemoryBankWithSelectionHandler != null)))
             {
-                if (data.Length > this.MaxWriteBlockCount)
+                if (count > this.MaxWriteBlockCount)
                 {
                     //to multiple writes
                     DataBuffer buffer = new DataBuffer(data);

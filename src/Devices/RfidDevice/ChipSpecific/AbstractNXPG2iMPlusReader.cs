@@ -45,14 +45,16 @@ namespace Connect.Core.Devices.RfidDevice.ChipSpecific
         }
 
         /// <summary>
-        /// The config is stored first so that PasswordOffset uses the new block count. The word is
+        /// The config is stored once its password is checked, so that PasswordOffset uses the new
+        /// block count and a refused config leaves the stored one as it was. The word is
         /// written at EPC word 0x1F, then the 4-byte password as 2 words at the new offset.
         /// </summary>
         public void NXPStoreMemoryConfig( IDataModelTag tag, byte addEpcBlocks, byte protectedMemoryBlocks, byte privateMemoryBlocks, byte[] password )
         {
-            g2imConfig = new G2IMConfigWord( addEpcBlocks, protectedMemoryBlocks, privateMemoryBlocks, password );
-            if ( g2imConfig.Password == null )
+            var config = new G2IMConfigWord( addEpcBlocks, protectedMemoryBlocks, privateMemoryBlocks, password );
+            if ( config.Password == null )
                 throw new DeviceException( "The password of the NXP configuration must not be null" );
+            g2imConfig = config;
             ushort memConfig = g2imConfig.ToUShort();
 
             // The byte order must match MsbFirst, or the tag receives a swapped configuration
@@ -154,9 +156,8 @@ namespace Connect.Core.Devices.RfidDevice.ChipSpecific
             byte[] data = TagMemoryHandlers[ETransponderType.EPC_GEN2].ReadBankBlocks( tag, EpcMemoryBank.EPC, 0x20, 1 );
             if ( data == null )
                 return null;
-            // The status word is always decoded MSB-first here, whatever MsbFirst says, unlike
-            // NXPSetStatus, which uses MsbFirst.
-            NXPG2iLPlus status = new NXPG2iLPlus( data, true );
+            // The status word is decoded in the byte order of MsbFirst, as NXPSetStatus writes it.
+            NXPG2iLPlus status = new NXPG2iLPlus( data, MsbFirst );
             return status;
         }
 
