@@ -707,6 +707,9 @@ namespace Connect.Core.Devices
             {
                 try
                 {
+                    // A probe that was still running when the poller went sets this event as its
+                    // last step, so it is waited for, as in Connect, before the event goes.
+                    _probeConnectionFinished.WaitOne(5000);
                     _probeConnectionFinished.Dispose();
                 }
                 catch { }

@@ -177,7 +177,7 @@ namespace Connect.Core.Tests
             Assert.False(guard.Reconnecting);
             // A reconnect started while suspended ends at once and is no longer flagged.
             guard.StartReconnect();
-            guard.ReconnectThread.Wait();
+            SimulatedSetup.WaitUntil(() => guard.ReconnectThread.IsCompleted);
             Assert.False(guard.Reconnecting);
             guard.Dispose();
             Assert.False(guard.Connected);
@@ -207,6 +207,15 @@ namespace Connect.Core.Tests
             guard.Dispose();
             Assert.True(loop.IsCompleted && !loop.IsFaulted);
             Assert.False(guard.Connected);
+
+            // Dispose lets a probe that is still running end before its signal goes.
+            var probing = new ManualResetEventSlim();
+            var busy = new ConnectionGuard(null, null, null, id => { probing.Set(); Thread.Sleep(300); return true; }, null, null, null, null, "Busy", 0, 0);
+            busy.ConnectionStatusPollInterval = TimeSpan.FromMilliseconds(50);
+            busy.Connect();
+            Assert.True(probing.Wait(5000));
+            busy.Dispose();
+            Thread.Sleep(400);
         }
     }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Xml.Serialization;
 using System.Xml.Linq;
 using Connect.Core.DataModel;
@@ -135,7 +134,9 @@ namespace Connect.Core.Tests
 
             service.Init(new DataModelService());
             Assert.True(BlockingDevice.Starting.Wait(5000));
-            Assert.True(Task.Run(service.Dispose).Wait(5000));
+            var disposing = new Thread(service.Dispose);
+            disposing.Start();
+            Assert.True(disposing.Join(5000));
 
             Thread.Sleep(500);
             Assert.Equal(1, finished);
