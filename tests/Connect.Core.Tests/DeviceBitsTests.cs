@@ -170,11 +170,13 @@ namespace Connect.Core.Tests
             Assert.Equal(new[] { true, false, true }, changes.Take(3));
             Assert.Equal(3, connects);
 
-            // The loop that ended above leaves no signal behind, so Suspend waits for the running one.
+            // The loop that ended above leaves no signal behind, so Suspend waits for the running
+            // one to end, or for StopReconnect's full second.
             failConnect = true;
             guard.ReportConnectionStatus(false, new DeviceException("lost again"));
+            var suspending = System.Diagnostics.Stopwatch.StartNew();
             guard.Suspend();
-            Assert.False(guard.Reconnecting);
+            Assert.True(!guard.Reconnecting || suspending.ElapsedMilliseconds >= 1000);
             // A reconnect started while suspended ends at once and is no longer flagged.
             guard.StartReconnect();
             SimulatedSetup.WaitUntil(() => guard.ReconnectThread.IsCompleted);

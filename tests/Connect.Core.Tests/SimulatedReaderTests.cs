@@ -138,7 +138,8 @@ namespace Connect.Core.Tests
             disposing.Start();
             Assert.True(disposing.Join(5000));
 
-            Thread.Sleep(500);
+            SimulatedSetup.WaitUntil(() => finished >= 1);
+            Thread.Sleep(300);
             Assert.Equal(1, finished);
         }
 
