@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using Connect.Core.Tag;
 
 namespace Connect.Core.Tag
 {
@@ -55,26 +53,26 @@ namespace Connect.Core.Tag
         {
             // Builds 12 bytes (96 bits): byte 0 is the header, byte 1 is always 24, bytes 4 and 7
             // are always zero, and bytes 2-3, 5-6 and 8-11 are random.
-            var seed_buffer = new Byte[2];
-            var random_buffer = new Byte[4];
+            var random2 = new Byte[2];
+            var random4 = new Byte[4];
             var epc_data = new Byte[12];
             epc_data[0] = Gsrn96.HeaderByte;
             epc_data[1] = 24;
-            random.NextBytes(seed_buffer);
-            epc_data[2] = seed_buffer[0];
-            epc_data[3] = seed_buffer[1];
+            random.NextBytes(random2);
+            epc_data[2] = random2[0];
+            epc_data[3] = random2[1];
             epc_data[4] = 0;
-            // seed_buffer is reused, so bytes 2-3 must be copied out before this call overwrites
+            // random2 is reused, so bytes 2-3 must be copied out before this call overwrites
             // it.
-            random.NextBytes(seed_buffer);
-            epc_data[5] = seed_buffer[0];
-            epc_data[6] = seed_buffer[1];
+            random.NextBytes(random2);
+            epc_data[5] = random2[0];
+            epc_data[6] = random2[1];
             epc_data[7] = 0;
-            random.NextBytes(random_buffer);
-            epc_data[8] = random_buffer[0];
-            epc_data[9] = random_buffer[1];
-            epc_data[10] = random_buffer[2];
-            epc_data[11] = random_buffer[3];
+            random.NextBytes(random4);
+            epc_data[8] = random4[0];
+            epc_data[9] = random4[1];
+            epc_data[10] = random4[2];
+            epc_data[11] = random4[3];
 
             // Goes through CreateInstance(data) so random tags take the same construction path as
             // tag data that is read in.

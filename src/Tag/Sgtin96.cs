@@ -386,15 +386,15 @@ namespace Connect.Core.Tag
             };
             // The legacy level splits the binary into named tokens; the GTIN is rebuilt from its
             // prefix plus the check digit.
-            var level3 = TDTEngine.Instance.TranslateToken(this.RawBinary, keyValues, LevelTypeList.LEGACY);
+            var tokens = TDTEngine.Instance.TranslateToken(this.RawBinary, keyValues, LevelTypeList.LEGACY);
 
-            this._gtin = level3["gtinprefix"] + level3["checkdigit"];
-            this._gs1companyprefix = level3["gs1companyprefix"];
+            this._gtin = tokens["gtinprefix"] + tokens["checkdigit"];
+            this._gs1companyprefix = tokens["gs1companyprefix"];
             // The prefix length is taken from the digit count of the decoded prefix, e.g.
             // "0614141" gives 7.
             this._companyPrefixLength = this._gs1companyprefix.Length;
-            this._serialNumber = ulong.Parse(level3["serial"]);
-            this._filter = uint.Parse(level3["filter"]);
+            this._serialNumber = ulong.Parse(tokens["serial"]);
+            this._filter = uint.Parse(tokens["filter"]);
         }
         
         /// <summary>
