@@ -192,11 +192,11 @@ namespace Connect.Core.DataModel
             get
             {
                 int highestUsedByte = 0;
-                foreach (DataModelVariable var in this.WriteVariables)
+                foreach (DataModelVariable variable in this.WriteVariables)
                 {
                     // The furthest end of any variable counts, whatever the list order. With
                     // (offset 2, length 4) then (offset 0, length 4) the result is 6.
-                    highestUsedByte = Math.Max(highestUsedByte, var.Offset + var.LengthBytes);
+                    highestUsedByte = Math.Max(highestUsedByte, variable.Offset + variable.LengthBytes);
                 }
                 // Base offset is added once at the end, so with no write variables the result is
                 // just the base offset.
@@ -211,19 +211,19 @@ namespace Connect.Core.DataModel
                 int variablesSize = 0;
                 // Unlike HighestUsedByte, this sums the lengths of all remaining variables,
                 // optical ones included, regardless of offsets.
-                foreach (DataModelVariable var in this.Variables)
+                foreach (DataModelVariable variable in this.Variables)
                 {
                     // Null entries and fixed tag memory types (AFI, DSFI, Reserved, TID, Epc,
                     // Epc_dot) take no room, so they are not counted.
-                    if (var != null && 
-                        var.NativeDataType != NativeDataType.AFI &&
-                        var.NativeDataType != NativeDataType.DSFI &&
-                        var.NativeDataType != NativeDataType.Reserved &&
-                        var.NativeDataType != NativeDataType.TID &&
-                        var.NativeDataType != NativeDataType.Epc &&
-                        var.NativeDataType != NativeDataType.Epc_dot)
+                    if (variable != null && 
+                        variable.NativeDataType != NativeDataType.AFI &&
+                        variable.NativeDataType != NativeDataType.DSFI &&
+                        variable.NativeDataType != NativeDataType.Reserved &&
+                        variable.NativeDataType != NativeDataType.TID &&
+                        variable.NativeDataType != NativeDataType.Epc &&
+                        variable.NativeDataType != NativeDataType.Epc_dot)
                     {
-                            variablesSize += var.LengthBytes;
+                            variablesSize += variable.LengthBytes;
                     }
                 }
                 return variablesSize;
@@ -258,9 +258,9 @@ namespace Connect.Core.DataModel
             // Each variable is cloned, so changing the copy's variables leaves this model
             // untouched. A null Name or Variables list throws here.
             clone.Variables = new List<DataModelVariable>();
-            foreach (DataModelVariable var in this.Variables)
+            foreach (DataModelVariable variable in this.Variables)
             {
-                clone.Variables.Add(var.Clone() as DataModelVariable);
+                clone.Variables.Add(variable.Clone() as DataModelVariable);
             }
 
             return clone;

@@ -116,7 +116,7 @@ namespace Connect.Core.DataModel
                 DataModelVariable nextDataModelVariable;
                 if (i < variableListForRead.Count - 1)
                 {
-                    nextDataModelVariable = (DataModelVariable) variableListForRead[i + 1];
+                    nextDataModelVariable = variableListForRead[i + 1];
                 }
                 else
                 {
@@ -432,31 +432,30 @@ namespace Connect.Core.DataModel
                     // IsBigEndian like the smaller integer types.
                     var sixtyfourBit = (ulong) rawValue;
 
-                    var highSixteens = (uint) (sixtyfourBit >> 32);
-                    var lowSixteens = ((sixtyfourBit << 32) >> 32);
-                    var lowSixteen32Bit = (uint) lowSixteens;
+                    var highHalf = (uint) (sixtyfourBit >> 32);
+                    var lowHalf = (uint) sixtyfourBit;
 
                     if (IsBigEndian)
                     {
-                        buffer[relativeFirstPageOffset] = (byte) ((highSixteens & 0xff000000u) >> 24);
-                        buffer[relativeFirstPageOffset + 1] = (byte) ((highSixteens & 0x00ff0000u) >> 16);
-                        buffer[relativeFirstPageOffset + 2] = (byte) ((highSixteens & 0x0000ff00u) >> 8);
-                        buffer[relativeFirstPageOffset + 3] = (byte) (highSixteens & 0x000000ffu);
-                        buffer[relativeFirstPageOffset + 4] = (byte) ((lowSixteen32Bit & 0xff000000u) >> 24);
-                        buffer[relativeFirstPageOffset + 5] = (byte) ((lowSixteen32Bit & 0x00ff0000u) >> 16);
-                        buffer[relativeFirstPageOffset + 6] = (byte) ((lowSixteen32Bit & 0x0000ff00u) >> 8);
-                        buffer[relativeFirstPageOffset + 7] = (byte) (lowSixteen32Bit & 0x000000ffu);
+                        buffer[relativeFirstPageOffset] = (byte) ((highHalf & 0xff000000u) >> 24);
+                        buffer[relativeFirstPageOffset + 1] = (byte) ((highHalf & 0x00ff0000u) >> 16);
+                        buffer[relativeFirstPageOffset + 2] = (byte) ((highHalf & 0x0000ff00u) >> 8);
+                        buffer[relativeFirstPageOffset + 3] = (byte) (highHalf & 0x000000ffu);
+                        buffer[relativeFirstPageOffset + 4] = (byte) ((lowHalf & 0xff000000u) >> 24);
+                        buffer[relativeFirstPageOffset + 5] = (byte) ((lowHalf & 0x00ff0000u) >> 16);
+                        buffer[relativeFirstPageOffset + 6] = (byte) ((lowHalf & 0x0000ff00u) >> 8);
+                        buffer[relativeFirstPageOffset + 7] = (byte) (lowHalf & 0x000000ffu);
                     }
                     else
                     {
-                        buffer[relativeFirstPageOffset + 7] = (byte) ((highSixteens & 0xff000000u) >> 24);
-                        buffer[relativeFirstPageOffset + 6] = (byte) ((highSixteens & 0x00ff0000u) >> 16);
-                        buffer[relativeFirstPageOffset + 5] = (byte) ((highSixteens & 0x0000ff00u) >> 8);
-                        buffer[relativeFirstPageOffset + 4] = (byte) (highSixteens & 0x000000ffu);
-                        buffer[relativeFirstPageOffset + 3] = (byte) ((lowSixteen32Bit & 0xff000000u) >> 24);
-                        buffer[relativeFirstPageOffset + 2] = (byte) ((lowSixteen32Bit & 0x00ff0000u) >> 16);
-                        buffer[relativeFirstPageOffset + 1] = (byte) ((lowSixteen32Bit & 0x0000ff00u) >> 8);
-                        buffer[relativeFirstPageOffset] = (byte) (lowSixteen32Bit & 0x000000ffu);
+                        buffer[relativeFirstPageOffset + 7] = (byte) ((highHalf & 0xff000000u) >> 24);
+                        buffer[relativeFirstPageOffset + 6] = (byte) ((highHalf & 0x00ff0000u) >> 16);
+                        buffer[relativeFirstPageOffset + 5] = (byte) ((highHalf & 0x0000ff00u) >> 8);
+                        buffer[relativeFirstPageOffset + 4] = (byte) (highHalf & 0x000000ffu);
+                        buffer[relativeFirstPageOffset + 3] = (byte) ((lowHalf & 0xff000000u) >> 24);
+                        buffer[relativeFirstPageOffset + 2] = (byte) ((lowHalf & 0x00ff0000u) >> 16);
+                        buffer[relativeFirstPageOffset + 1] = (byte) ((lowHalf & 0x0000ff00u) >> 8);
+                        buffer[relativeFirstPageOffset] = (byte) (lowHalf & 0x000000ffu);
                     }
                     break;
                 }
@@ -502,21 +501,17 @@ namespace Connect.Core.DataModel
                 {
                     var dateTimeField = (DateTime) rawValue;
 
-                    int p1 = dateTimeField.Day;
-                    buffer[relativeFirstPageOffset] = (byte) (((p1/10) << 4) + (p1%10));
+                    int twoDigits = dateTimeField.Day;
+                    buffer[relativeFirstPageOffset] = (byte) (((twoDigits/10) << 4) + (twoDigits%10));
 
-                    dateTimeField = (DateTime) rawValue;
+                    twoDigits = dateTimeField.Month;
+                    buffer[relativeFirstPageOffset + 1] = (byte) (((twoDigits/10) << 4) + (twoDigits%10));
 
-                    p1 = dateTimeField.Month;
-                    buffer[relativeFirstPageOffset + 1] = (byte) (((p1/10) << 4) + (p1%10));
-
-                    dateTimeField = (DateTime) rawValue;
-
-                    p1 = dateTimeField.Year;
-                    int p2 = p1/100;
-                    p1 = p1%100;
-                    buffer[relativeFirstPageOffset + 2] = (byte) (((p2/10) << 4) + (p2%10));
-                    buffer[relativeFirstPageOffset + 3] = (byte) (((p1/10) << 4) + (p1%10));
+                    twoDigits = dateTimeField.Year;
+                    int century = twoDigits/100;
+                    twoDigits = twoDigits%100;
+                    buffer[relativeFirstPageOffset + 2] = (byte) (((century/10) << 4) + (century%10));
+                    buffer[relativeFirstPageOffset + 3] = (byte) (((twoDigits/10) << 4) + (twoDigits%10));
 
                     break;
                 }
@@ -654,9 +649,9 @@ namespace Connect.Core.DataModel
 
                     for (int i = 0; i < groups; i++)
                     {
-                        var block0 = (byte) (expanded[outGroup*i]);
-                        var block1 = (byte) (expanded[outGroup*i + 1]);
-                        var block2 = (byte) (expanded[outGroup*i + 2]);
+                        var block0 = expanded[outGroup*i];
+                        var block1 = expanded[outGroup*i + 1];
+                        var block2 = expanded[outGroup*i + 2];
 
                         padded[inGroup*i] = (char) (block0 >> 2);
                         padded[inGroup*i + 1] = (char) ((((block0 & 0x03) << 4) | (block1 >> 4)));
@@ -684,8 +679,7 @@ namespace Connect.Core.DataModel
                         rValue[i] = padded[i];
                     }
 
-                    var rString = new string(rValue);
-                    return rString.TrimEnd();
+                    return new string(rValue).TrimEnd();
                 }
                 case NativeDataType.ByteArray:
                 case NativeDataType.Epc:
@@ -701,9 +695,7 @@ namespace Connect.Core.DataModel
                 }
                 case NativeDataType.UInt8:
                 {
-                    byte bValue = 0;
-                    bValue = bytes[relativeFirstPageOffset];
-                    return bValue;
+                    return bytes[relativeFirstPageOffset];
                 }
                 case NativeDataType.UInt16:
                 {
@@ -743,35 +735,33 @@ namespace Connect.Core.DataModel
                 }
                 case NativeDataType.UInt64:
                 {
-                    uint highSixteens = 0;
-                    uint lowSixteens = 0;
-                    ulong ulongValue = 0;
+                    uint highHalf = 0;
+                    uint lowHalf = 0;
 
                     if (IsBigEndian)
                     {
-                        highSixteens |= (uint) (bytes[relativeFirstPageOffset] << 24);
-                        highSixteens |= (uint) (bytes[relativeFirstPageOffset + 1] << 16);
-                        highSixteens |= (uint) (bytes[relativeFirstPageOffset + 2] << 8);
-                        highSixteens |= bytes[relativeFirstPageOffset + 3];
-                        lowSixteens |= (uint) (bytes[relativeFirstPageOffset + 4] << 24);
-                        lowSixteens |= (uint) (bytes[relativeFirstPageOffset + 5] << 16);
-                        lowSixteens |= (uint) (bytes[relativeFirstPageOffset + 6] << 8);
-                        lowSixteens |= bytes[relativeFirstPageOffset + 7];
+                        highHalf |= (uint) (bytes[relativeFirstPageOffset] << 24);
+                        highHalf |= (uint) (bytes[relativeFirstPageOffset + 1] << 16);
+                        highHalf |= (uint) (bytes[relativeFirstPageOffset + 2] << 8);
+                        highHalf |= bytes[relativeFirstPageOffset + 3];
+                        lowHalf |= (uint) (bytes[relativeFirstPageOffset + 4] << 24);
+                        lowHalf |= (uint) (bytes[relativeFirstPageOffset + 5] << 16);
+                        lowHalf |= (uint) (bytes[relativeFirstPageOffset + 6] << 8);
+                        lowHalf |= bytes[relativeFirstPageOffset + 7];
                     }
                     else
                     {
-                        highSixteens |= (uint) (bytes[relativeFirstPageOffset + 7] << 24);
-                        highSixteens |= (uint) (bytes[relativeFirstPageOffset + 6] << 16);
-                        highSixteens |= (uint) (bytes[relativeFirstPageOffset + 5] << 8);
-                        highSixteens |= bytes[relativeFirstPageOffset + 4];
-                        lowSixteens |= (uint) (bytes[relativeFirstPageOffset + 3] << 24);
-                        lowSixteens |= (uint) (bytes[relativeFirstPageOffset + 2] << 16);
-                        lowSixteens |= (uint) (bytes[relativeFirstPageOffset + 1] << 8);
-                        lowSixteens |= bytes[relativeFirstPageOffset];
+                        highHalf |= (uint) (bytes[relativeFirstPageOffset + 7] << 24);
+                        highHalf |= (uint) (bytes[relativeFirstPageOffset + 6] << 16);
+                        highHalf |= (uint) (bytes[relativeFirstPageOffset + 5] << 8);
+                        highHalf |= bytes[relativeFirstPageOffset + 4];
+                        lowHalf |= (uint) (bytes[relativeFirstPageOffset + 3] << 24);
+                        lowHalf |= (uint) (bytes[relativeFirstPageOffset + 2] << 16);
+                        lowHalf |= (uint) (bytes[relativeFirstPageOffset + 1] << 8);
+                        lowHalf |= bytes[relativeFirstPageOffset];
                     }
 
-                    ulongValue = ((ulong) highSixteens << 32 | lowSixteens);
-                    return ulongValue;
+                    return (ulong) highHalf << 32 | lowHalf;
                 }
                 case NativeDataType.Float:
                 {
@@ -890,12 +880,10 @@ namespace Connect.Core.DataModel
                         thirtyTwoBit |= (uint)(bytes[relativeFirstPageOffset + 1] << 8);
                         thirtyTwoBit |= bytes[relativeFirstPageOffset];
                     }
-                    const long ticksBetween = 10000000;
                     // Inverse of the DateTime encoding: seconds since 1970 plus the 0001-to-1970
-                    // offset, multiplied by ten million ticks per second.
-                    long ticks = (thirtyTwoBit + 62135596800) * ticksBetween;
-                    var dateTimeValue = new DateTime((long)ticks);
-                    return dateTimeValue; 
+                    // offset, multiplied by the ticks per second.
+                    long ticks = (thirtyTwoBit + 62135596800) * TimeSpan.TicksPerSecond;
+                    return new DateTime(ticks);
                 }
                 default:
                 {
@@ -998,7 +986,7 @@ namespace Connect.Core.DataModel
 
         private bool IsString(object val)
         {
-            return val.GetType() == Type.GetType("System.String");
+            return val.GetType() == typeof(string);
         }
 
         /// <summary>
