@@ -844,7 +844,7 @@ namespace Connect.Core.Devices
         protected void CreateCommandDispatcher(IMessageParser parser, string name)
         {
             CommandDispatcher = new CommandDispatcher(_communicationTimeout);
-            CommandDispatcher.CommandDispatcherError += MessageDispatcherErrorDelegate;
+            CommandDispatcher.CommandDispatcherError += CommandDispatcherErrorDelegate;
             CommandDispatcher.RawDataReceived += RawDataReceivedDelegate;
 
             if ( Transport != null)
@@ -1003,8 +1003,7 @@ namespace Connect.Core.Devices
         /// </summary>
         private void SetDefaultValues()
         {
-            var aType = GetType();
-            var properties = aType.GetRuntimeProperties();
+            var properties = GetType().GetRuntimeProperties();
             foreach (PropertyInfo propertyInfo in properties)
             {
                 IEnumerable<Attribute> customAttributes = propertyInfo.GetCustomAttributes();
@@ -1133,8 +1132,8 @@ namespace Connect.Core.Devices
                 throw new DeviceException("The version of device '" + _name + "' has not been set properly.");
 
             bool supported = false;
-            bool deprected = false;
-            bool unsupportedaccepted = false;
+            bool deprecated = false;
+            bool unsupportedAccepted = false;
             foreach(string supportedVersion in SupportedVersions)
                 if (supportedVersion == version || supportedVersion.Trim() == "*")
                 {
@@ -1145,17 +1144,17 @@ namespace Connect.Core.Devices
             foreach (string deprecatedVersion in DeprecatedVersions)
                 if (deprecatedVersion == version || deprecatedVersion.Trim() == "*")
                 {
-                    deprected = true;
+                    deprecated = true;
                     break;
                 }
 
-            if (!supported || !deprected)
+            if (!supported || !deprecated)
             {
                 if (AcceptUnsupportedVersion)
                 {
                     if (AcceptedUnsupportedVersion == version || AcceptedUnsupportedVersion.Trim() == "*")
                     {
-                        unsupportedaccepted = true;
+                        unsupportedAccepted = true;
                     }
                 } 
             }
@@ -1164,12 +1163,12 @@ namespace Connect.Core.Devices
             {
                 _logger.Info("Device '" + _name + "' returned supported Version '" + version + "'.");
             }
-            else if (deprected)
+            else if (deprecated)
             {
                 _logger.Warn("Device '" + _name + "' returned supported Version '" + version + "', but this version "
                     + "has been marked deprecated by the driver and is probably out of date.");
             }
-            else if (unsupportedaccepted)
+            else if (unsupportedAccepted)
             {
                 _logger.Warn("Device '" + _name + "' returned a Version of '" + version + "', which is not supported, but due to configuration accepted.");
             }
@@ -1361,7 +1360,7 @@ namespace Connect.Core.Devices
 			}
 		}
 
-        internal void MessageDispatcherErrorDelegate(object sender, CommandDispatcherErrorEventArgs args)
+        internal void CommandDispatcherErrorDelegate(object sender, CommandDispatcherErrorEventArgs args)
         {
             // Dispatcher errors are treated as a lost connection.
             ReportConnectionStatusFailed(new DeviceException("CommandDispatcher failed", args.Cause));
@@ -1569,18 +1568,16 @@ namespace Connect.Core.Devices
             var device = Activator.CreateInstance(GetType());
             var newProperties = device.GetType().GetRuntimeProperties().ToArray();
             var oldProperties = GetType().GetRuntimeProperties().ToArray();
-            int count = 0;
             foreach (PropertyInfo oldProperty in oldProperties)
             {
-                count++;
                 IEnumerable<Attribute> customAttributes = oldProperty.GetCustomAttributes();
                 // Compares exact types, so attributes derived from DevicePropertyAttribute are not
                 // found here.
                 Attribute attribute = customAttributes.FirstOrDefault(a => a.GetType() == typeof(DevicePropertyAttribute));
                 var deviceProperty = (DevicePropertyAttribute)attribute;
-                var typen = oldProperty.PropertyType.Name;
+                var typeName = oldProperty.PropertyType.Name;
                 if (attribute == null) continue;
-                if (deviceProperty.Visibility != DevicePropertyVisibility.Invisible || typen == "AntennaSourceCollection" || typen == "AntennaSourceConfiguration[]" )
+                if (deviceProperty.Visibility != DevicePropertyVisibility.Invisible || typeName == "AntennaSourceCollection" || typeName == "AntennaSourceConfiguration[]" )
                 {
                     PropertyInfo newProperty = newProperties.FirstOrDefault(f => f.Name == oldProperty.Name);
 

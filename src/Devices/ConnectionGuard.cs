@@ -99,7 +99,7 @@ namespace Connect.Core.Devices
         /// Set by the reconnect loop when it leaves, so StopReconnect can wait for the end instead
         /// of only flagging the exit.
         /// </summary>
-        private AutoResetEvent _reconnectFinshedEvent = new AutoResetEvent(false);
+        private AutoResetEvent _reconnectFinishedEvent = new AutoResetEvent(false);
         private object _reportConnectionLock = new object();
 
         /// <summary>
@@ -633,7 +633,7 @@ namespace Connect.Core.Devices
                 // Reset before the task starts, so an earlier StopReconnect does not end the new
                 // loop at once, and a signal left by an earlier loop does not end the next wait.
                 _exitReconnectThread = false;
-                _reconnectFinshedEvent.Reset();
+                _reconnectFinishedEvent.Reset();
             
                 ReconnectThread = Task.Factory.StartNew(Reconnect);
                 // Reconnecting is set after the task is queued. The loop cannot get _syncLock
@@ -649,7 +649,7 @@ namespace Connect.Core.Devices
                 _exitReconnectThread = true;
                 // A timeout only logs a message. The loop keeps running and leaves at its next
                 // check of _exitReconnectThread.
-                if (!_reconnectFinshedEvent.WaitOne (_reconnectFinishedTimeout))
+                if (!_reconnectFinishedEvent.WaitOne (_reconnectFinishedTimeout))
                 {
                     _logger.Debug("Trying to terminate the reconnect thread gracefully timed out, forcing a termination.");
                 }
@@ -693,14 +693,14 @@ namespace Connect.Core.Devices
             {
                 _logger.Warn("Unexpected error during disconnect of device.", ex);
             }
-            if (_reconnectFinshedEvent != null)
+            if (_reconnectFinishedEvent != null)
             {
                 try
                 {
-                    _reconnectFinshedEvent.Dispose();
+                    _reconnectFinishedEvent.Dispose();
                 }
                 catch { }
-                _reconnectFinshedEvent = null;
+                _reconnectFinishedEvent = null;
             }
 
             if (_probeConnectionFinished != null)
@@ -721,13 +721,13 @@ namespace Connect.Core.Devices
 
         protected void OnConnectionChanged(bool connected, DeviceException ex)
         {
-            global::Connect.Tools.EventsHelper.AsyncEvent(this, ConnectionStatusChangedAsync,
+            EventsHelper.AsyncEvent(this, ConnectionStatusChangedAsync,
                 new ConnectionStatusChangedEventArgs(connected, ex, ConnectionInfo));
             // Subscribers to the synchronous event run on the caller's thread, which may hold
             // _lifecycleLock or _reportConnectionLock.
             if (ConnectionStatusChanged != null)
             {
-                global::Connect.Tools.EventsHelper.SyncEvent(this, ConnectionStatusChanged,
+                EventsHelper.SyncEvent(this, ConnectionStatusChanged,
                     new ConnectionStatusChangedEventArgs(connected, ex, ConnectionInfo));
             }
         }
@@ -775,12 +775,12 @@ namespace Connect.Core.Devices
         private void ReconnectSleep()
         {
             long lastPoll = DateTime.Now.Ticks;
-            long actTime = lastPoll;
+            long currentTime = lastPoll;
             // Remembers the interval seen at start, so a change during the wait can be detected on
             // each slice.
             int pollInterval = _reconnectInterval;
             //while until pollInterval reached
-            while (actTime - lastPoll < _reconnectInterval * 10000L
+            while (currentTime - lastPoll < _reconnectInterval * TimeSpan.TicksPerMillisecond
                 && !_exitReconnectThread
                 && !Connected)
             {
@@ -794,7 +794,7 @@ namespace Connect.Core.Devices
                     pollInterval = _reconnectInterval;
                 }
 
-                actTime = DateTime.Now.Ticks;
+                currentTime = DateTime.Now.Ticks;
             }
         }
 
@@ -892,7 +892,7 @@ namespace Connect.Core.Devices
                 ClearReconnecting();
                 // Set on every normal exit of the loop. The early return for Suspended skips it,
                 // so a StopReconnect waiting then runs into its timeout.
-                _reconnectFinshedEvent.Set();
+                _reconnectFinishedEvent.Set();
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using Connect.Core.Tag;
 
 
 namespace Connect.Core.Devices.Configuration

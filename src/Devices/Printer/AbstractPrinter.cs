@@ -76,7 +76,7 @@ namespace Connect.Core.Devices.Printer
         /// </summary>
         public System.Collections.IEnumerator GetEnumerator()
         {
-            return (System.Collections.IEnumerator)printerResponses.Values.GetEnumerator();
+            return printerResponses.Values.GetEnumerator();
         }
 
     }

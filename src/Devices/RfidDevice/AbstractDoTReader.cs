@@ -1,7 +1,6 @@
 #region Imports
 
 using System;
-using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 
 using Connect.Tools;
@@ -103,7 +102,7 @@ namespace Connect.Core.Devices.RfidDevice
             }
             // This counts failed attempts only. The loop allows retries + 1 attempts, so retries =
             // 0 means one try and retries = 2 means at most three.
-            ushort attempsToWrite = 0;
+            ushort attemptsToWrite = 0;
             bool writeSucceeded = false;
             if (memoryBank != EpcMemoryBank.EPC)
             {
@@ -128,13 +127,13 @@ namespace Connect.Core.Devices.RfidDevice
                 catch (Exception ex)
                 {
                     e = ex;
-                    attempsToWrite++;
+                    attemptsToWrite++;
                 }
                 if (memoryBank != EpcMemoryBank.EPC)
                 {
                     TagSeen(tag);
                 }
-            } while (attempsToWrite <= retries && !writeSucceeded);
+            } while (attemptsToWrite <= retries && !writeSucceeded);
             // The flag is cleared on both success and failure, before any exception is rethrown.
             // This keeps later reads from being blocked.
             memoryWriteInProgress = false;
@@ -161,7 +160,7 @@ namespace Connect.Core.Devices.RfidDevice
             // Reads call TagSeen for every bank, including EPC, unlike writes.
             TagSeen(tag);
             Exception exc = null;
-            ushort attempsToRead = 0;
+            ushort attemptsToRead = 0;
             bool readSucceeded = false;
             // The flag is set before the loop, so a concurrent WriteMemory that starts now fails
             // its attempts.
@@ -187,10 +186,10 @@ namespace Connect.Core.Devices.RfidDevice
                 catch (Exception ex)
                 {
                     exc = ex;
-                    attempsToRead++;
+                    attemptsToRead++;
                 }
                 TagSeen(tag);
-            } while (attempsToRead <= retries && !readSucceeded);
+            } while (attemptsToRead <= retries && !readSucceeded);
             memoryReadInProgress = false;
             if (!readSucceeded)
             {
@@ -350,9 +349,9 @@ namespace Connect.Core.Devices.RfidDevice
                 {
                     LoadDatamodelFields(dmTag);
                 }
-                catch(DeviceTagActionException tatEx)
+                catch(DeviceTagActionException tagActionEx)
                 {
-                    _logger.Info("Failed to read variables from tag having Identifier '" + identifier.ToString() + "'.", tatEx);
+                    _logger.Info("Failed to read variables from tag having Identifier '" + identifier.ToString() + "'.", tagActionEx);
                 }
                 catch (DeviceException ex)
                 {

@@ -53,9 +53,9 @@ namespace Connect.Core.Devices.RfidDevice
             // name indexer, which throws.
             get
             {
-                foreach( KeyValuePair<string, AntennaSource> de in _antennaSources )
-                    if ( de.Value.InternalId == internalId )
-                        return de.Value;
+                foreach( KeyValuePair<string, AntennaSource> entry in _antennaSources )
+                    if ( entry.Value.InternalId == internalId )
+                        return entry.Value;
                 return null;
             }
         }
@@ -69,11 +69,11 @@ namespace Connect.Core.Devices.RfidDevice
             AntennaSource value = null;
 
             int counter = 0;
-            foreach( KeyValuePair<string, AntennaSource> de in _antennaSources )
+            foreach( KeyValuePair<string, AntennaSource> entry in _antennaSources )
             {
                 if ( counter == index )
                 {
-                    value = de.Value;
+                    value = entry.Value;
                     break;
                 }
                 counter++;
@@ -91,8 +91,8 @@ namespace Connect.Core.Devices.RfidDevice
             if ( _antennaSources == null )
                 return null;
 
-            foreach( KeyValuePair<string, AntennaSource> de in _antennaSources )
-                return de.Value;
+            foreach( KeyValuePair<string, AntennaSource> entry in _antennaSources )
+                return entry.Value;
             return null;
         }
 
@@ -104,9 +104,9 @@ namespace Connect.Core.Devices.RfidDevice
             return s;
         }
 
-        public bool Contains( string strName )
+        public bool Contains( string name )
         {
-            return _antennaSources.ContainsKey( strName );
+            return _antennaSources.ContainsKey( name );
         }
 
         public bool Contains( int internalId )

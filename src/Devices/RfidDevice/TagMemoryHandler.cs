@@ -325,7 +325,7 @@ namespace Connect.Core.Devices.RfidDevice
                 // The buffer is sized for the larger of the two chunk limits, so it never holds
                 // more than that many blocks.
                 this._data = new byte[blockSize * Math.Max(maxReadBlockCount, maxWriteBlockCount)];
-                readBlocksHandler = new Func<IDataModelTag, int, int, byte[]>(ReadBlocksFromMemory);
+                readBlocksHandler = ReadBlocksFromMemory;
             }
 
             // In this constructor WriteUserMemoryBlocksWithSelectionHandler stays null, so
@@ -379,7 +379,7 @@ namespace Connect.Core.Devices.RfidDevice
             {
                 this._useMemoryHandler = true;
                 this._data = new byte[blockSize * Math.Max(maxReadBlockCount, maxWriteBlockCount)];
-                readBlocksHandler = new Func<IDataModelTag, int, int, byte[]>(ReadBlocksFromMemory);
+                readBlocksHandler = ReadBlocksFromMemory;
             }
 
             this.ReadUserMemoryBlocksHandler = readBlocksHandler;
@@ -726,10 +726,9 @@ namespace Connect.Core.Devices.RfidDevice
             lock (_syncLock)
             {
                 Exception ex = null;
-                byte[] result = null;
-                // t counts failures. The loop allows up to retries + 1 attempts, so retries 0
-                // means one attempt and retries 2 means three.
-                ushort t = 0;
+                // The loop allows up to retries + 1 attempts, so retries 0 means one attempt and
+                // retries 2 means three.
+                ushort failedAttempts = 0;
                 bool success = false;
                 do
                 {
@@ -737,15 +736,14 @@ namespace Connect.Core.Devices.RfidDevice
                     try
                     {
                         // The first successful result is returned at once from inside the lock.
-                        result = handler(tag, bank, offset, length);
-                        return result;
+                        return handler(tag, bank, offset, length);
                     }
                     catch (Exception error)
                     {
                         ex = error;
-                        ++t;
+                        ++failedAttempts;
                     }
-                } while (t <= retries && !success);
+                } while (failedAttempts <= retries && !success);
                 if (!success)
                 {
                     _statLogger.Debug("Max number of retries reached");
@@ -780,7 +778,7 @@ namespace Connect.Core.Devices.RfidDevice
             lock (_syncLock)
             {
                 Exception ex = null;
-                ushort t = 0;
+                ushort failedAttempts = 0;
                 bool success = false;
                 do
                 {
@@ -794,9 +792,9 @@ namespace Connect.Core.Devices.RfidDevice
                     catch (Exception error)
                     {
                         ex = error;
-                        ++t;
+                        ++failedAttempts;
                     }
-                } while (t <= retries && !success);
+                } while (failedAttempts <= retries && !success);
                 if (!success)
                 {
                     _statLogger.Debug("Max number of retries reached");
@@ -829,7 +827,7 @@ namespace Connect.Core.Devices.RfidDevice
             lock (_syncLock)
             {
                 Exception ex = null;
-                ushort t = 0;
+                ushort failedAttempts = 0;
                 bool success = false;
                 do
                 {
@@ -842,9 +840,9 @@ namespace Connect.Core.Devices.RfidDevice
                     catch (Exception error)
                     {
                         ex = error;
-                        ++t;
+                        ++failedAttempts;
                     }
-                } while (t <= retries && !success);
+                } while (failedAttempts <= retries && !success);
                 if (!success)
                 {
                     _statLogger.Debug("Max number of retries reached");

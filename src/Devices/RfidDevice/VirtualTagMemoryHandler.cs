@@ -36,7 +36,7 @@ namespace Connect.Core.Devices.RfidDevice
         /// </summary>
         public TagMemoryHandler GetTagMemoryHandler()
         {
-            return new TagMemoryHandler(new Func<IDataModelTag, int, int, byte[]>(this.ReadBlocks), new Action<IDataModelTag, int, int, byte[]>(this.WriteBlocks), this.blockSize, Int32.MaxValue, Int32.MaxValue);
+            return new TagMemoryHandler(this.ReadBlocks, this.WriteBlocks, this.blockSize, Int32.MaxValue, Int32.MaxValue);
         }
 
         /// <summary>

@@ -157,8 +157,7 @@ namespace Connect.Core.Devices.RfidDevice.ChipSpecific
             if ( data == null )
                 return null;
             // The status word is decoded in the byte order of MsbFirst, as NXPSetStatus writes it.
-            NXPG2iLPlus status = new NXPG2iLPlus( data, MsbFirst );
-            return status;
+            return new NXPG2iLPlus( data, MsbFirst );
         }
 
         public virtual void NXPSetStatus( IDataModelTag tag, NXPG2iLPlus nxpStat )
