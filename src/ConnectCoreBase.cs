@@ -76,14 +76,12 @@ namespace Connect.Core
 
         public T GetSetting<T>(string settingName)
         {
-            var result = default(T);
             // A missing key throws rather than returning default(T).
             if (!Settings.ContainsKey(settingName))
             {
                 throw new Exception($"Key: {settingName} not found!");
             }
-            result = Settings[settingName].GetValue<T>();
-            return result;
+            return Settings[settingName].GetValue<T>();
         }
 
         /// <summary>
@@ -201,7 +199,7 @@ namespace Connect.Core
                     .FirstOrDefault(tag => tag.Name == ConnectConsts.DataModelServiceName);
 
             DataModelService = (dataModelConfig != null)
-                ? ((dataModelConfig.ToString()).Deserialize<DataModelService>())
+                ? dataModelConfig.ToString().Deserialize<DataModelService>()
                 : new DataModelService();
         }
     }

@@ -67,11 +67,11 @@ namespace Connect.Core
         /// </summary>
         public void Init(DataModelService dataModelService)
         {
-            foreach (var device in Config.Descendants())
+            foreach (var devicesNode in Config.Descendants())
             {
-                if (device.Name != ConnectConsts.DevicesNodeName)
+                if (devicesNode.Name != ConnectConsts.DevicesNodeName)
                     continue;
-                LoadDeviceInfos(device, null);
+                LoadDeviceInfos(devicesNode, null);
                 LoadDeviceDatamodels(dataModelService);
             }
             StartDevices();
@@ -209,9 +209,8 @@ namespace Connect.Core
             }
         }
 
-        private void WorkerStart(object state)
+        private void WorkerStart(DeviceInfo deviceInfo)
         {
-            var deviceInfo = state as DeviceInfo;
             if (deviceInfo != null)
                 _logger.Info($"Starting Task: {deviceInfo.Name}");
             if (deviceInfo == null)
@@ -226,7 +225,7 @@ namespace Connect.Core
             var nameAttr = xmlConfig.Attribute(ConnectConsts.NameAttribute);
             if (nameAttr == null)
             {
-                throw new DeviceException(String.Format("Attribute 'name' missing in server config"));
+                throw new DeviceException("Attribute 'name' missing in server config");
             }
             var name = nameAttr.Value;
 
@@ -252,11 +251,11 @@ namespace Connect.Core
             _logger.Info("Creating Device '" + name + "' based on Implementation '" + deviceClass.FullName + "'");
             // The device's settings sit in a child element named after the class's short name, so
             // for type "A.B.Reader" it must be called Reader.
-            var ourConfig =
+            var deviceConfigNode =
                 xmlConfig.Descendants()
                       .FirstOrDefault(tag => tag.Name == deviceClass.Name);
-                var sConfig = ourConfig?.ToString() ?? throw new DeviceException($"Config node '{deviceClass.Name}' missing for device '{name}'!");
-            IDevice device = SerializationHelper.Deserialize<IDevice>(deviceClass, sConfig);
+            var deviceConfig = deviceConfigNode?.ToString() ?? throw new DeviceException($"Config node '{deviceClass.Name}' missing for device '{name}'!");
+            IDevice device = SerializationHelper.Deserialize<IDevice>(deviceClass, deviceConfig);
             device.Name = name;
 
             var transportNode =

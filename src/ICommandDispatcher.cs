@@ -49,7 +49,7 @@ namespace Connect.Core
         void BreakRequestOperation(ProtocolMessage response);
 
         /// <summary>
-        /// Blocks until a response arrives; the overload without a timeout presumably falls back to
+        /// Blocks until a response arrives; the overload without a timeout falls back to
         /// CommunicationTimeout.
         /// </summary>
         ProtocolMessage SendRequest(ProtocolMessage req);
