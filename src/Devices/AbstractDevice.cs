@@ -1009,10 +1009,9 @@ namespace Connect.Core.Devices
                 IEnumerable<Attribute> customAttributes = propertyInfo.GetCustomAttributes();
                 foreach (Attribute customAttribute in customAttributes)
                 {
-                    if (customAttribute is DevicePropertyAttribute && (customAttribute as DevicePropertyAttribute).DefaultString != null)
+                    if (customAttribute is DevicePropertyAttribute deviceProperty && deviceProperty.DefaultString != null)
                     {
-                        string value = (customAttribute as DevicePropertyAttribute).DefaultString;
-                        SetDefaultValue(propertyInfo, value);
+                        SetDefaultValue(propertyInfo, deviceProperty.DefaultString);
                     }
                 }
             }
